@@ -37,6 +37,14 @@ namespace DraroTia.FoliageRendering {
 				CollateOverridesWithInstance();
 				Destroy(this.gameObject);
 			}
+			else if (GetComponent<IndirectRenderer>() == null) {
+				gameObject.AddComponent<IndirectRenderer>();
+			}
+		}
+
+		void Start()
+		{
+			RefreshAllProviders();
 		}
 
 		// This method is meant to be used when a new IndirectDrawManager is spawned and the scene execute order is 

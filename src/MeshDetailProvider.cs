@@ -336,8 +336,8 @@ namespace DraroTia.FoliageRendering
       protected override void OnEnable()
       {
          base.OnEnable();
-         RebuildBounds();
          AutoGatherMeshes();
+         RebuildBounds();
          this.MeshCells.ConstructMeshCells(CellPatchXCount, CellPatchYCount, CellPatchZCount, Bounds, _meshSources);
          RefreshMatrices(_forceRefreshOnEnable);
       }

@@ -259,6 +259,18 @@ namespace DraroTia.FoliageRendering
 				return; 
 			}
             Terrain.drawTreesAndFoliage = false;
+            if (_treeProvider == null)
+            {
+                _treeProvider = GetComponent<TerrainTreeProvider>();
+                if (_treeProvider == null)
+                    _treeProvider = gameObject.AddComponent<TerrainTreeProvider>();
+            }
+            if (_detailProvider == null)
+            {
+                _detailProvider = GetComponent<TerrainDetailProvider>();
+                if (_detailProvider == null)
+                    _detailProvider = gameObject.AddComponent<TerrainDetailProvider>();
+            }
             if (_treeProvider != null)
             {
                 _treeProvider.OnPreRefresh += OnPreRefreshProvider;
@@ -714,7 +726,7 @@ namespace DraroTia.FoliageRendering
 
                     if (_terrain.leftNeighbor != null)
                     {
-                        materialOptions.SetNeighborProperty(_terrain.leftNeighbor, texExtra.config, mpb, texExtra.config.PropertyC);
+                        materialOptions.SetNeighborProperty(_terrain.leftNeighbor, texExtra.config, mpb, texExtra.config.PropertyL);
                         if (_terrain.leftNeighbor.topNeighbor != null)
                         {
                             materialOptions.SetNeighborProperty(_terrain.leftNeighbor.topNeighbor, texExtra.config, mpb, texExtra.config.PropertyUL);

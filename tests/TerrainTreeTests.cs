@@ -1,0 +1,50 @@
+using System.Linq;
+using DraroTia.FoliageRendering;
+using UnityEngine;
+using Xunit;
+
+namespace FoliageRenderer.Tests
+{
+    [Collection("scene")]
+    public class TerrainTreeTests : Scene
+    {
+        [Fact]
+        public void DrawsEachPrototypesInstancesLeavingSkippedOutAndRefreshesOnTreeChange()
+        {
+            var oak = Prefab("oak");
+            var pine = Prefab("pine");
+            var data = new TerrainData { size = new Vector3(100, 50, 100) };
+            data.treePrototypes = new[] { new TreePrototype { prefab = oak }, new TreePrototype { prefab = pine } };
+            data.treeInstances = new[]
+            {
+                new TreeInstance { position = new Vector3(0.5f, 0, 0.5f), widthScale = 1, heightScale = 1, prototypeIndex = 0 },
+                new TreeInstance { position = new Vector3(0.6f, 0, 0.5f), widthScale = 1, heightScale = 1, prototypeIndex = 0 },
+                new TreeInstance { position = new Vector3(0.5f, 0, 0.6f), widthScale = 1, heightScale = 1, prototypeIndex = 1 },
+            };
+            var terrainGo = new GameObject("Terrain");
+            terrainGo.AddComponent<Terrain>().terrainData = data;
+            Manager();
+            var cam = Camera(new Vector3(50, 20, 0), new Vector3(50, 0, 50));
+            var trees = terrainGo.AddComponent<TerrainTreeProvider>();
+            Frames(2);
+
+            var oakMesh = oak.GetComponent<MeshFilter>().sharedMesh;
+            var pineMesh = pine.GetComponent<MeshFilter>().sharedMesh;
+            Assert.Equal(2, Drawn(cam, oakMesh));
+            Assert.Equal(1, Drawn(cam, pineMesh));
+            var drawnAt = cam.Camera.rendered.Where(r => r.mesh == pineMesh).SelectMany(r => r.matrices).Single().GetPosition();
+            Assert.True(drawnAt == new Vector3(50, 0, 60));
+
+            trees.AddSkipInstance(0);
+            trees.Refresh(true);
+            Frames(1);
+            Assert.Equal(1, Drawn(cam, oakMesh));
+
+            var more = data.treeInstances.ToList();
+            more.Add(new TreeInstance { position = new Vector3(0.4f, 0, 0.5f), widthScale = 1, heightScale = 1, prototypeIndex = 1 });
+            data.treeInstances = more.ToArray();
+            Frames(1);
+            Assert.Equal(2, Drawn(cam, pineMesh));
+        }
+    }
+}
