@@ -7,8 +7,6 @@ namespace UnityEngine
 {
     internal static class FRMDMeshPointFilter
     {
-        internal const int ThreadsX = 256;
-
         [StructLayout(LayoutKind.Sequential)]
         struct Filter { public int enabled; public Vector2 range; public Vector2 smoothness; public float weight; }
 
@@ -100,15 +98,43 @@ namespace UnityEngine
 
         static Vector3 SafeNormalize(Vector3 v) { return v.magnitude > 1e-5f ? v / v.magnitude : Vector3.zero; }
 
-        internal static void CSMain(ComputeShader cs, int id)
+        /// <summary>Runs CSMain for every thread of threadGroupsX groups of 256.</summary>
+        internal static void Dispatch(ComputeShader cs, int threadGroupsX)
         {
-            if (id >= cs.Value<int>("maxCount")) return;
-            uint state = Pcg((uint)cs.Value<int>("seed") + Pcg((uint)id));
+            var k = new Kernel
+            {
+                maxCount = cs.Value<int>("maxCount"), seed = cs.Value<int>("seed"), intervalsLength = cs.Value<int>("intervalsLength"),
+                weight = cs.Value<float>("weight"), painted = cs.IsKeywordEnabled("_PAINTED"),
+                localToWorld = cs.Value<Matrix4x4>("localToWorld"), inverseTransposeLocalToWorld = cs.Value<Matrix4x4>("inverseTransposeLocalToWorld"),
+                intervals = cs.Buffer("intervals"), triangles = cs.Buffer("triangles"), localVertices = cs.Buffer("localVertices"),
+                localNormals = cs.Buffer("localNormals"), weights = cs.Buffer("weights"), results = cs.Buffer("results"),
+                heightFilter = cs.Buffer("heightFilter").Read<Filter>(0), slopeFilter = cs.Buffer("slopeFilter").Read<Filter>(0),
+                angleFilter = cs.Buffer("angleFilter").Read<Filter>(0), weightNoise = cs.Buffer("weightNoise").Read<Noise>(0),
+                heightNoise = cs.Buffer("heightNoise").Read<Noise>(0), slopeNoise = cs.Buffer("slopeNoise").Read<Noise>(0),
+                angleNoise = cs.Buffer("angleNoise").Read<Noise>(0), randomization = cs.Buffer("randomization").Read<Randomization>(0)
+            };
+            for (int id = 0; id < threadGroupsX * 256; id++) k.CSMain(id);
+        }
 
-            var intervals = cs.Buffer("intervals");
-            int length = cs.Value<int>("intervalsLength");
+        /// <summary>The kernel's bound buffers and values.</summary>
+        class Kernel
+        {
+            public int maxCount, seed, intervalsLength;
+            public float weight;
+            public bool painted;
+            public Matrix4x4 localToWorld, inverseTransposeLocalToWorld;
+            public GraphicsBuffer intervals, triangles, localVertices, localNormals, weights, results;
+            public Filter heightFilter, slopeFilter, angleFilter;
+            public Noise weightNoise, heightNoise, slopeNoise, angleNoise;
+            public Randomization randomization;
+
+        public void CSMain(int id)
+        {
+            if (id >= maxCount) return;
+            uint state = Pcg((uint)seed + Pcg((uint)id));
+
             float r = Next(ref state);
-            int lo = 0, hi = length - 1;
+            int lo = 0, hi = intervalsLength - 1;
             while (lo < hi)
             {
                 int mid = (lo + hi) / 2;
@@ -117,34 +143,30 @@ namespace UnityEngine
 
             float u = Next(ref state), v = Next(ref state);
             if (u + v > 1) { u = 1 - u; v = 1 - v; }
-            var triangles = cs.Buffer("triangles");
             int i0 = triangles.Read<int>(lo * 3), i1 = triangles.Read<int>(lo * 3 + 1), i2 = triangles.Read<int>(lo * 3 + 2);
-            var verts = cs.Buffer("localVertices");
-            var norms = cs.Buffer("localNormals");
-            Vector3 a = verts.Read<Vector3>(i0), b = verts.Read<Vector3>(i1), c = verts.Read<Vector3>(i2);
+            Vector3 a = localVertices.Read<Vector3>(i0), b = localVertices.Read<Vector3>(i1), c = localVertices.Read<Vector3>(i2);
             var point = a + (b - a) * u + (c - a) * v;
-            var normal = SafeNormalize(norms.Read<Vector3>(i0) * (1 - u - v) + norms.Read<Vector3>(i1) * u + norms.Read<Vector3>(i2) * v);
+            var normal = SafeNormalize(localNormals.Read<Vector3>(i0) * (1 - u - v) + localNormals.Read<Vector3>(i1) * u + localNormals.Read<Vector3>(i2) * v);
 
-            float w = cs.Value<float>("weight");
-            if (cs.IsKeywordEnabled("_PAINTED"))
+            float w = weight;
+            if (painted)
             {
-                var weights = cs.Buffer("weights");
                 w *= weights.Read<float>(i0) * (1 - u - v) + weights.Read<float>(i1) * u + weights.Read<float>(i2) * v;
             }
 
-            var wp = cs.Value<Matrix4x4>("localToWorld").MultiplyPoint3x4(point);
-            var wn = SafeNormalize(cs.Value<Matrix4x4>("inverseTransposeLocalToWorld").MultiplyVector(normal));
+            var wp = localToWorld.MultiplyPoint3x4(point);
+            var wn = SafeNormalize(inverseTransposeLocalToWorld.MultiplyVector(normal));
 
-            w = Mathf.Clamp01(w + NoiseValue(cs.Buffer("weightNoise").Read<Noise>(0), wp));
-            w *= FilterValue(cs.Buffer("heightFilter").Read<Filter>(0), cs.Buffer("heightNoise").Read<Noise>(0), wp.y, wp);
+            w = Mathf.Clamp01(w + NoiseValue(weightNoise, wp));
+            w *= FilterValue(heightFilter, heightNoise, wp.y, wp);
             float slope = MathF.Acos(Mathf.Clamp(Vector3.Dot(wn, Vector3.up), -1, 1)) * Mathf.Rad2Deg;
-            w *= FilterValue(cs.Buffer("slopeFilter").Read<Filter>(0), cs.Buffer("slopeNoise").Read<Noise>(0), slope, wp);
+            w *= FilterValue(slopeFilter, slopeNoise, slope, wp);
             float angle = MathF.Atan2(wn.x, wn.z) * Mathf.Rad2Deg;
             if (angle < 0) angle += 360;
-            w *= FilterValue(cs.Buffer("angleFilter").Read<Filter>(0), cs.Buffer("angleNoise").Read<Noise>(0), angle, wp);
+            w *= FilterValue(angleFilter, angleNoise, angle, wp);
 
             // The same placement as Randomization.Get.
-            var rnd = cs.Buffer("randomization").Read<Randomization>(0);
+            var rnd = randomization;
             float rx = Next(ref state);
             Next(ref state); Next(ref state); Next(ref state);
             wp -= wn * rnd.sink;
@@ -180,7 +202,8 @@ namespace UnityEngine
             var cp0 = SafeNormalize(Vector3.Cross(Vector3.up, up));
             var cp1 = SafeNormalize(Vector3.Cross(up, cp0));
             var rot = Quaternion.AngleAxis(rotY, up) * Quaternion.AngleAxis(rotX, cp0) * Quaternion.AngleAxis(rotZ, cp1) * align;
-            cs.Buffer("results").Append(Matrix4x4.TRS(wp, rot, new Vector3(sx, sy, sz)));
+            results.Append(Matrix4x4.TRS(wp, rot, new Vector3(sx, sy, sz)));
+        }
         }
     }
 }

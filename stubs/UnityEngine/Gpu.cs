@@ -29,12 +29,7 @@ namespace UnityEngine
             bytes.CopyTo(data.AsSpan(bufferStartIndex * Marshal.SizeOf<T>()));
         }
 
-        public void SetData(Array data)
-        {
-            var h = GCHandle.Alloc(data, GCHandleType.Pinned);
-            try { Marshal.Copy(h.AddrOfPinnedObject(), this.data, 0, Math.Min(this.data.Length, Buffer.ByteLength(data))); }
-            finally { h.Free(); }
-        }
+        public void SetData<T>(T[] data) where T : struct { Write<T>(data, 0); }
         public void SetData<T>(List<T> data) where T : struct { Write<T>(data.ToArray(), 0); }
         public void SetData<T>(NativeArray<T> data) where T : struct { Write<T>(data.AsSpan(), 0); }
         public void SetData<T>(NativeArray<T> data, int nativeBufferStartIndex, int graphicsBufferStartIndex, int count) where T : struct
@@ -90,7 +85,7 @@ namespace UnityEngine
         /// <summary>The C# renditions of kernels, by shader name.</summary>
         internal static readonly Dictionary<string, Action<ComputeShader, int>> kernels = new Dictionary<string, Action<ComputeShader, int>>
         {
-            { "FRMDMeshPointFilter", FRMDMeshPointFilter.CSMain }
+            { "FRMDMeshPointFilter", FRMDMeshPointFilter.Dispatch }
         };
 
         internal readonly Dictionary<int, GraphicsBuffer> buffers = new Dictionary<int, GraphicsBuffer>();
@@ -114,11 +109,11 @@ namespace UnityEngine
         internal GraphicsBuffer Buffer(string name) { return buffers.TryGetValue(Shader.PropertyToID(name), out var b) ? b : null; }
         internal T Value<T>(string name) { return values.TryGetValue(Shader.PropertyToID(name), out var v) ? (T)v : default; }
 
-        /// <summary>Runs the kernel once for every thread of every group.</summary>
+        /// <summary>Runs the kernel's rendition over the groups.</summary>
         public void Dispatch(int kernelIndex, int threadGroupsX, int threadGroupsY, int threadGroupsZ)
         {
             if (!kernels.TryGetValue(name, out var kernel)) return;
-            for (int id = 0; id < threadGroupsX * FRMDMeshPointFilter.ThreadsX; id++) kernel(this, id);
+            kernel(this, threadGroupsX);
         }
     }
 }

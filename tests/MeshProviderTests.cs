@@ -1,0 +1,140 @@
+using System.Collections.Generic;
+using System.Linq;
+using DraroTia.FoliageRendering;
+using UnityEngine;
+using Xunit;
+
+namespace FoliageRenderer.Tests
+{
+    [Collection("scene")]
+    public class MeshProviderTests : Scene
+    {
+        /// <summary>An inactive object over a 20 x 20 quad at y 5, to be given its providers before it starts.</summary>
+        static GameObject MeshObject()
+        {
+            var root = new GameObject("Mesh Object");
+            root.SetActive(false);
+            root.transform.position = new Vector3(0, 5, 0);
+            var ground = new GameObject("Ground");
+            ground.transform.parent = root.transform;
+            ground.transform.localPosition = Vector3.zero;
+            ground.AddComponent<MeshFilter>().sharedMesh = Quad(20);
+            ground.AddComponent<MeshRenderer>();
+            root.AddComponent<MeshSource>();
+            return root;
+        }
+
+        static List<Matrix4x4> DrawnOf(IndirectCamera cam, GameObject prefab)
+        {
+            var mesh = prefab.GetComponent<MeshFilter>().sharedMesh;
+            return cam.Camera.rendered.Where(r => r.mesh == mesh).SelectMany(r => r.matrices).ToList();
+        }
+
+        [Fact]
+        public void ScattersTreesOverTheMeshAndBuildsColliders()
+        {
+            Manager();
+            var cam = Camera(new Vector3(0, 30, -30), new Vector3(0, 5, 0));
+            var root = MeshObject();
+            var bush = Prefab("bush");
+            bush.AddComponent<BoxCollider>().size = new Vector3(1, 2, 1);
+            var trees = root.AddComponent<MeshTreeProvider>();
+            trees._prefabs.Add(bush);
+            Set(trees, "_generateCollidersOnStart", true);
+            root.SetActive(true);
+            Frames(2);
+
+            var drawn = DrawnOf(cam, bush);
+            Assert.NotEmpty(drawn);
+            Assert.All(drawn, m =>
+            {
+                var p = m.GetPosition();
+                Assert.InRange(p.x, -10, 10); Assert.InRange(p.z, -10, 10); Assert.InRange(p.y, 4.99f, 5.01f);
+            });
+            var colliders = root.transform.GetChild(1);
+            Assert.Equal("Colliders", colliders.gameObject.name);
+            Assert.Equal(drawn.Count, colliders.childCount);
+            Assert.True(colliders.GetChild(0).GetComponent<BoxCollider>().size == new Vector3(1, 2, 1));
+        }
+
+        [Fact]
+        public void FiltersAndPaintedWeightsDecideWhereTreesGo()
+        {
+            Manager();
+            var cam = Camera(new Vector3(0, 30, -30), new Vector3(0, 5, 0));
+            var root = MeshObject();
+            var bush = Prefab("bush");
+            var trees = root.AddComponent<MeshTreeProvider>();
+            trees._prefabs.Add(bush);
+            var options = new ProceduralOptions(bush);
+            Set(trees, "_proceduralOptions", new List<ProceduralOptions> { options });
+            root.SetActive(true);
+            Frames(2);
+            int all = DrawnOf(cam, bush).Count;
+
+            // painted: only around the painted vertex (the quad's corner at -x, -z)
+            var ground = root.transform.GetChild(0);
+            var paint = root.GetComponent<MeshSource>().GetOrAddPaintData(trees, ground, ground.GetComponent<MeshFilter>().sharedMesh);
+            paint.PaintTree(0, 0, 1);
+            Set(trees, "_painted", true);
+            trees.Refresh(true);
+            Frames(1);
+            var painted = DrawnOf(cam, bush);
+            Assert.InRange(painted.Count, 1, all - 1);
+            Assert.True(painted.Average(m => m.GetPosition().x) < -2);
+            Set(trees, "_painted", false);
+
+            // a height filter that ends below the mesh keeps nothing; one around it keeps all
+            options.FilterSet.heightFilter = new Filter { enabled = 1, range = new Vector2(-10, 0), smoothness = new Vector2(0, 1), weight = 1 };
+            trees.Refresh(true);
+            Frames(1);
+            Assert.Empty(DrawnOf(cam, bush));
+            options.FilterSet.heightFilter.range = new Vector2(0, 10);
+            trees.Refresh(true);
+            Frames(1);
+            Assert.Equal(all, DrawnOf(cam, bush).Count);
+        }
+
+        [Fact]
+        public void MeshDetailsFillCellsAndDrawTheCellsNearTheCamera()
+        {
+            Manager();
+            var cam = Camera(new Vector3(-30, 10, -30), new Vector3(0, 5, 0));
+            var root = MeshObject();
+            root.transform.GetChild(0).GetComponent<MeshFilter>().sharedMesh = Quad(100);
+            var flower = Prefab("flower");
+            var details = root.AddComponent<MeshDetailProvider>();
+            details._prefabs.Add(flower);
+            Set(details, "_proceduralOptions", new List<ProceduralOptions> { new ProceduralOptions(flower) { density = 0.1f } });
+            root.SetActive(true);
+            Frames(2);
+
+            var drawn = DrawnOf(cam, flower);
+            Assert.NotEmpty(drawn);
+            Assert.All(drawn, m => Assert.True(Vector3.Distance(m.GetPosition(), new Vector3(-30, 10, -30)) <= 80));
+            Assert.Contains(drawn, m => m.GetPosition().x > 0);
+            Assert.DoesNotContain(drawn, m => m.GetPosition().x > 40 && m.GetPosition().z > 40);
+        }
+
+        [Fact]
+        public void AggressivePruningEmptiesCellsThatReceivedNothing()
+        {
+            Manager();
+            Camera(new Vector3(0, 10, -30), new Vector3(0, 5, 0));
+            var root = MeshObject();
+            var flower = Prefab("flower");
+            var details = root.AddComponent<MeshDetailProvider>();
+            details._prefabs.Add(flower);
+            var options = new ProceduralOptions(flower);
+            options.FilterSet.heightFilter = new Filter { enabled = 1, range = new Vector2(100, 200), weight = 1 };
+            Set(details, "_proceduralOptions", new List<ProceduralOptions> { options });
+            root.SetActive(true);
+            var cells = (MeshCells)typeof(MeshDetailProvider).GetProperty("MeshCells", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(details);
+            Assert.Contains(cells.Cells, c => !c.Empty);
+
+            Set(details, "_aggressiveMeshCellPruning", true);
+            details.RefreshMatrices();
+            Assert.All(cells.Cells, c => Assert.True(c.Empty));
+        }
+    }
+}
