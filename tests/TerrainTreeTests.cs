@@ -11,18 +11,7 @@ namespace FoliageRenderer.Tests
         [Fact]
         public void DrawsEachPrototypesInstancesLeavingSkippedOutAndRefreshesOnTreeChange()
         {
-            var oak = Prefab("oak");
-            var pine = Prefab("pine");
-            var data = new TerrainData { size = new Vector3(100, 50, 100) };
-            data.treePrototypes = new[] { new TreePrototype { prefab = oak }, new TreePrototype { prefab = pine } };
-            data.treeInstances = new[]
-            {
-                new TreeInstance { position = new Vector3(0.5f, 0, 0.5f), widthScale = 1, heightScale = 1, prototypeIndex = 0 },
-                new TreeInstance { position = new Vector3(0.6f, 0, 0.5f), widthScale = 1, heightScale = 1, prototypeIndex = 0 },
-                new TreeInstance { position = new Vector3(0.5f, 0, 0.6f), widthScale = 1, heightScale = 1, prototypeIndex = 1 },
-            };
-            var terrainGo = new GameObject("Terrain");
-            terrainGo.AddComponent<Terrain>().terrainData = data;
+            var (terrainGo, oak, pine) = TreeTerrain();
             Manager();
             var cam = Camera(new Vector3(50, 20, 0), new Vector3(50, 0, 50));
             var trees = terrainGo.AddComponent<TerrainTreeProvider>();
@@ -40,6 +29,7 @@ namespace FoliageRenderer.Tests
             Frames(1);
             Assert.Equal(1, Drawn(cam, oakMesh));
 
+            var data = terrainGo.GetComponent<Terrain>().terrainData;
             var more = data.treeInstances.ToList();
             more.Add(new TreeInstance { position = new Vector3(0.4f, 0, 0.5f), widthScale = 1, heightScale = 1, prototypeIndex = 1 });
             data.treeInstances = more.ToArray();
