@@ -124,7 +124,7 @@ namespace DraroTia.FoliageRendering
         {
             if (id >= treeChannels)
             {
-                for (int i = 0; i < (id - treeChannels) + 1; i++)
+                for (int i = 0, n = (id - treeChannels) + 1; i < n; i++)
                 {
                     AddTreeChannel();
                 }
@@ -138,7 +138,7 @@ namespace DraroTia.FoliageRendering
         {
             if (id >= detailChannels)
             {
-                for (int i = 0; i < (id - detailChannels) + 1; i++)
+                for (int i = 0, n = (id - detailChannels) + 1; i < n; i++)
                 {
                     AddDetailChannel();
                 }
@@ -182,7 +182,7 @@ namespace DraroTia.FoliageRendering
             }
             if (id >= treeChannels)
             {
-                for (int i = 0; i < (id - treeChannels)+1; i++)
+                for (int i = 0, n = (id - treeChannels)+1; i < n; i++)
                 {
                     AddTreeChannel();
                 }
@@ -200,7 +200,7 @@ namespace DraroTia.FoliageRendering
             }
             if (id >= detailChannels)
             {
-                for (int i = 0; i < (id - detailChannels)+1; i++)
+                for (int i = 0, n = (id - detailChannels)+1; i < n; i++)
                 {
                     AddDetailChannel();
                 }
