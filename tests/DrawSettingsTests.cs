@@ -123,6 +123,13 @@ namespace FoliageRenderer.Tests
             var (terrainGo, oak, pine) = TreeTerrain();
             var bare = new GameObject("Bare Terrain").AddComponent<Terrain>();
             bare.terrainData = new TerrainData();
+            var data = terrainGo.GetComponent<Terrain>().terrainData;
+            var grass = Prefab("grass");
+            data.SetDetailResolution(16, 8);
+            data.detailPrototypes = new[] { new DetailPrototype { prototype = grass, usePrototypeMesh = true, renderMode = DetailRenderMode.VertexLit } };
+            var counts = new int[16, 16];
+            counts[6, 8] = 3;
+            data.SetDetailLayer(0, 0, 0, counts);
 
             manager.RefreshTerrains();
             Frames(2);
@@ -131,7 +138,7 @@ namespace FoliageRenderer.Tests
             Assert.NotNull(foliage);
             Assert.NotNull(bare.GetComponent<TerrainFoliageProvider>());
             Assert.False(terrainGo.GetComponent<Terrain>().drawTreesAndFoliage);
-            Assert.Equal(3, Drawn(cam));
+            Assert.Equal((3, 3), (Drawn(cam) - Drawn(cam, grass.GetComponent<MeshFilter>().sharedMesh), Drawn(cam, grass.GetComponent<MeshFilter>().sharedMesh)));
 
             manager.enabled = false;
             Assert.False(foliage.enabled);

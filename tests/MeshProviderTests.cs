@@ -93,6 +93,22 @@ namespace FoliageRenderer.Tests
             trees.Refresh(true);
             Frames(1);
             Assert.Equal(all, DrawnOf(cam, bush).Count);
+
+            // a slope filter that starts above the flat mesh's slope keeps nothing
+            options.FilterSet.slopeFilter = new Filter { enabled = 1, range = new Vector2(10, 90), weight = 1 };
+            trees.Refresh(true);
+            Frames(1);
+            Assert.Empty(DrawnOf(cam, bush));
+            options.FilterSet.slopeFilter.weight = 0;
+
+            // noise lowers the filter's value in places: some of the points go
+            foreach (var type in new[] { JobNoise.NoiseType.Simple, JobNoise.NoiseType.FBM, JobNoise.NoiseType.Worley })
+            {
+                options.FilterSet.heightNoise = new JobNoise { noiseType = type, dimensions = JobNoise.Dimensions.Three, frequency = 0.3f, amplitude = 1, balance = -0.5f };
+                trees.Refresh(true);
+                Frames(1);
+                Assert.InRange(DrawnOf(cam, bush).Count, 1, all - 1);
+            }
         }
 
         [Fact]

@@ -130,6 +130,12 @@ namespace FoliageRenderer.Tests
             Frames(1);
             Assert.Equal(2, Drawn(cam));
 
+            cells.cellLoaders[0].entries.Add(Entry(grass, new Vector3(-5, 0, 2)));
+            cells.cellLoaders[0].loaded = true;
+            cells.CombineVisibleAndDraw(IndirectRenderer.instance.CameraData, 100);
+            Frames(1);
+            Assert.Equal(3, Drawn(cam));
+
             cells.UnregisterCells();
             Assert.False(IndirectRenderer.instance.IsRegistered("combined"));
         }
