@@ -65,7 +65,7 @@ static class Program
         var ground = new GameObject("Ground");
         ground.transform.parent = meshObject.transform;
         ground.transform.localPosition = Vector3.zero;
-        ground.AddComponent<MeshFilter>().sharedMesh = Quad(40);
+        ground.AddComponent<MeshFilter>().sharedMesh = Quad(20);
         ground.AddComponent<MeshRenderer>();
         meshObject.AddComponent<MeshSource>();
         var bush = Prefab("bush", 2);
@@ -86,7 +86,7 @@ static class Program
         manager.treeDrawType.overrides.Add(new TreeOverrideOptions { prototype = new TreePrototypeSerializable { prefab = data.treePrototypes[0].prefab } });
         new GameObject("Programmatic Override Test").AddComponent<ProgrammaticOverrideTest>();
 
-        for (int frame = 1; frame <= 400; frame++)
+        for (int frame = 1; frame <= 320; frame++)
         {
             PlayerLoop.RunFrame(0.1f);
             if (frame % 25 == 1)
