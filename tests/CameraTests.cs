@@ -37,6 +37,10 @@ namespace FoliageRenderer.Tests
             late.transform.position = new Vector3(7, 8, 9);
             Frames(1);
             Assert.True((Vector3)data.position[0] == new Vector3(7, 8, 9));
+
+            // removing by camera leaves the lists to the renderer, which unregisters it
+            data.Remove(late.Camera);
+            Assert.Equal(0, data.Count);
         }
 
         [Fact]
