@@ -141,7 +141,6 @@ namespace Unity.Collections
     {
         NativeStorage<T> storage;
 
-        public NativeList(Allocator allocator) : this(1, allocator) { }
         public NativeList(int capacity, Allocator allocator)
         {
             storage = new NativeStorage<T> { items = new T[Math.Max(capacity, 1)] };
@@ -161,7 +160,6 @@ namespace Unity.Collections
             if (!IsCreated) throw new ObjectDisposedException("NativeList");
             return new NativeArray<T>(storage);
         }
-        public T[] ToArray(Allocator allocator = Allocator.Temp) { return AsArray().ToArray(); }
 
         public void Add(T item)
         {
@@ -215,7 +213,6 @@ namespace Unity.Jobs
             job.Execute();
             return default;
         }
-        public static void Run<T>(this T job) where T : struct, IJob { job.Execute(); }
     }
 
     public static class IJobParallelForExtensions

@@ -132,7 +132,6 @@ namespace UnityEngine
     {
         public GameObject gameObject { get; internal set; }
         public Transform transform { get { return gameObject.transform; } }
-        public string tag { get; set; }
         public T GetComponent<T>() { return gameObject.GetComponent<T>(); }
         public T[] GetComponents<T>() { return gameObject.GetComponents<T>(); }
         public T GetComponentInChildren<T>() { return gameObject.GetComponentInChildren<T>(); }
@@ -179,8 +178,6 @@ namespace UnityEngine
     public class MonoBehaviour : Behaviour
     {
         public Coroutine StartCoroutine(IEnumerator routine) { return PlayerLoop.Start(this, routine); }
-        public void StopAllCoroutines() { PlayerLoop.coroutines.RemoveAll(c => c.owner == this); }
-        public static void print(object message) { Debug.Log(message); }
     }
 
     public class ScriptableObject : Object
@@ -212,22 +209,18 @@ namespace UnityEngine
     {
         public static float time { get; internal set; }
         public static float deltaTime { get; internal set; } = 0.02f;
-        public static float fixedDeltaTime { get; set; } = 0.02f;
         public static int frameCount { get; internal set; }
     }
 
     public static class Application
     {
         public static bool isPlaying { get { return true; } }
-        public static bool isEditor { get { return false; } }
     }
 
     public static class Debug
     {
         public static void Log(object message, Object context = null) { Console.WriteLine(message); }
         public static void LogWarning(object message, Object context = null) { Console.WriteLine("Warning: " + message); }
-        public static void LogError(object message, Object context = null) { Console.WriteLine("Error: " + message); }
-        public static void LogException(Exception e, Object context = null) { Console.WriteLine("Exception: " + e); }
     }
 
     /// <summary>Finds a behaviour's messages by name at any access level, as the engine does.</summary>

@@ -15,11 +15,10 @@ namespace UnityEngine
         internal uint counter;
         public int count { get; }
         public int stride { get; }
-        public Target target { get; }
 
         public GraphicsBuffer(Target target, int count, int stride)
         {
-            this.target = target; this.count = count; this.stride = stride;
+            this.count = count; this.stride = stride;
             data = new byte[count * stride];
         }
 
@@ -58,14 +57,11 @@ namespace UnityEngine
             counter++;
         }
 
-        public void Release() { }
         public void Dispose() { }
     }
 
     public struct AsyncGPUReadbackRequest
     {
-        public bool done { get { return true; } }
-        public bool hasError { get { return false; } }
         public void WaitForCompletion() { }
     }
 
@@ -98,7 +94,6 @@ namespace UnityEngine
         public void SetFloat(int nameID, float value) { values[nameID] = value; }
         public void SetInt(int nameID, int value) { values[nameID] = value; }
         public void EnableKeyword(string keyword) { keywords.Add(keyword); }
-        public void DisableKeyword(string keyword) { keywords.Remove(keyword); }
         public bool IsKeywordEnabled(string keyword) { return keywords.Contains(keyword); }
         public LocalKeyword[] enabledKeywords
         {

@@ -34,11 +34,8 @@ namespace UnityEngine
         public static Vector3 zero { get { return new Vector3(0, 0, 0); } }
         public static Vector3 one { get { return new Vector3(1, 1, 1); } }
         public static Vector3 up { get { return new Vector3(0, 1, 0); } }
-        public static Vector3 down { get { return new Vector3(0, -1, 0); } }
         public static Vector3 right { get { return new Vector3(1, 0, 0); } }
-        public static Vector3 left { get { return new Vector3(-1, 0, 0); } }
         public static Vector3 forward { get { return new Vector3(0, 0, 1); } }
-        public static Vector3 back { get { return new Vector3(0, 0, -1); } }
         public float sqrMagnitude { get { return x * x + y * y + z * z; } }
         public float magnitude { get { return MathF.Sqrt(sqrMagnitude); } }
         public Vector3 normalized { get { var m = magnitude; return m > 1e-5f ? this / m : zero; } }
@@ -105,7 +102,6 @@ namespace UnityEngine
         {
             return AngleAxis(y, Vector3.up) * AngleAxis(x, Vector3.right) * AngleAxis(z, Vector3.forward);
         }
-        public static Quaternion Euler(Vector3 e) { return Euler(e.x, e.y, e.z); }
 
         public static Quaternion FromToRotation(Vector3 from, Vector3 to)
         {
@@ -309,7 +305,6 @@ namespace UnityEngine
         public Vector3 normal;
         public float distance;
         public Plane(Vector3 normal, float distance) { this.normal = normal; this.distance = distance; }
-        public float GetDistanceToPoint(Vector3 p) { return Vector3.Dot(normal, p) + distance; }
     }
 
     public static class GeometryUtility
@@ -334,18 +329,14 @@ namespace UnityEngine
 
     public struct Mathf
     {
-        public const float PI = MathF.PI;
         public const float Deg2Rad = MathF.PI / 180f;
         public const float Rad2Deg = 180f / MathF.PI;
         public const float Infinity = float.PositiveInfinity;
-        public const float Epsilon = float.Epsilon;
         public static float Abs(float f) { return MathF.Abs(f); }
         public static int Abs(int i) { return Math.Abs(i); }
         public static float Sqrt(float f) { return MathF.Sqrt(f); }
         public static float Sin(float f) { return MathF.Sin(f); }
-        public static float Cos(float f) { return MathF.Cos(f); }
         public static float Tan(float f) { return MathF.Tan(f); }
-        public static float Atan2(float y, float x) { return MathF.Atan2(y, x); }
         public static float Min(float a, float b) { return MathF.Min(a, b); }
         public static float Max(float a, float b) { return MathF.Max(a, b); }
         public static int Min(int a, int b) { return Math.Min(a, b); }
@@ -355,17 +346,8 @@ namespace UnityEngine
         public static float Clamp01(float v) { return Clamp(v, 0, 1); }
         public static float Lerp(float a, float b, float t) { return a + (b - a) * Clamp01(t); }
         public static int CeilToInt(float f) { return (int)MathF.Ceiling(f); }
-        public static int FloorToInt(float f) { return (int)MathF.Floor(f); }
-        public static int RoundToInt(float f) { return (int)MathF.Round(f); }
-        public static bool Approximately(float a, float b) { return MathF.Abs(a - b) < 1e-5f; }
     }
 
-    public static class Random
-    {
-        static System.Random _random = new System.Random(0);
-        public static void InitState(int seed) { _random = new System.Random(seed); }
-        public static float value { get { return (float)_random.NextDouble(); } }
-        public static float Range(float min, float max) { return min + (max - min) * value; }
-        public static int Range(int min, int max) { return _random.Next(min, max); }
-    }
+    /// <summary>Only named by the project (a using alias); nothing calls it.</summary>
+    public static class Random { }
 }

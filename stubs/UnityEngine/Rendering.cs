@@ -126,12 +126,10 @@ namespace UnityEngine
         readonly Dictionary<int, object> _values = new Dictionary<int, object>();
         public Shader shader { get; set; }
         public Material(Shader shader) { this.shader = shader; }
-        public Material(Material source) { shader = source.shader; foreach (var kv in source._values) _values[kv.Key] = kv.Value; }
         public bool HasProperty(string name) { return _values.ContainsKey(Shader.PropertyToID(name)); }
         public void SetTexture(string name, Texture value) { _values[Shader.PropertyToID(name)] = value; }
         public Texture GetTexture(string name) { return _values.TryGetValue(Shader.PropertyToID(name), out var v) ? v as Texture : null; }
         public void SetTextureScale(string name, Vector2 value) { _values[Shader.PropertyToID(name + "_ST")] = value; }
-        public Vector2 GetTextureScale(string name) { return _values.TryGetValue(Shader.PropertyToID(name + "_ST"), out var v) ? (Vector2)v : Vector2.one; }
         public void SetFloat(string name, float value) { _values[Shader.PropertyToID(name)] = value; }
     }
 
@@ -147,7 +145,6 @@ namespace UnityEngine
         public void SetFloat(int id, float value) { _values[id] = value; }
         public void SetVector(string name, Vector4 value) { SetVector(Shader.PropertyToID(name), value); }
         public void SetVector(int id, Vector4 value) { _values[id] = value; }
-        public void SetMatrix(string name, Matrix4x4 value) { _values[Shader.PropertyToID(name)] = value; }
         public void SetTexture(string name, Texture value) { SetTexture(Shader.PropertyToID(name), value); }
         public void SetTexture(int id, Texture value) { _values[id] = value; }
         public int GetInt(string name) { return (int)GetFloat(name); }
@@ -265,7 +262,6 @@ namespace UnityEngine
         public float aspect { get; set; } = 16f / 9f;
         public float nearClipPlane { get; set; } = 0.3f;
         public float farClipPlane { get; set; } = 1000f;
-        public float depth { get; set; }
 
         /// <summary>Stand-in only: the instanced draws this camera received in its last render.</summary>
         public List<RenderedDraw> rendered { get; } = new List<RenderedDraw>();

@@ -120,8 +120,6 @@ namespace UnityEngine
         public int detailResolution { get { return _detailResolution; } }
         public int detailResolutionPerPatch { get { return _detailResolutionPerPatch; } }
         public int detailPatchCount { get { return (_detailResolution + _detailResolutionPerPatch - 1) / _detailResolutionPerPatch; } }
-        public int detailWidth { get { return _detailResolution; } }
-        public int detailHeight { get { return _detailResolution; } }
 
         public void SetDetailResolution(int detailResolution, int resolutionPerPatch)
         {
@@ -213,7 +211,6 @@ namespace UnityEngine
             get { return (TreeInstance[])_treeInstances.Clone(); }
             set { _treeInstances = (TreeInstance[])value.Clone(); Changed(TerrainChangedFlags.TreeInstances); }
         }
-        public int treeInstanceCount { get { return _treeInstances.Length; } }
 
         /// <summary>Sends OnTerrainChanged to the components of every terrain using this data.</summary>
         void Changed(TerrainChangedFlags flags)

@@ -48,7 +48,6 @@ namespace UnityEngine
         public Vector3 localPosition { get { return _localPosition; } set { _localPosition = value; Changed(); } }
         public Quaternion localRotation { get { return _localRotation; } set { _localRotation = value; Changed(); } }
         public Vector3 localScale { get { return _localScale; } set { _localScale = value; Changed(); } }
-        public Vector3 localEulerAngles { set { localRotation = Quaternion.Euler(value.x, value.y, value.z); } }
 
         public Matrix4x4 localToWorldMatrix
         {
@@ -74,11 +73,9 @@ namespace UnityEngine
         {
             get { return _parent == null ? _localScale : Vector3.Scale(_parent.lossyScale, _localScale); }
         }
-        public Vector3 eulerAngles { set { rotation = Quaternion.Euler(value.x, value.y, value.z); } }
 
         public Vector3 TransformPoint(Vector3 p) { return localToWorldMatrix.MultiplyPoint(p); }
         public Vector3 InverseTransformPoint(Vector3 p) { return worldToLocalMatrix.MultiplyPoint(p); }
-        public Vector3 TransformDirection(Vector3 d) { return rotation * d; }
         public Vector3 right { get { return rotation * Vector3.right; } }
         public Vector3 up { get { return rotation * Vector3.up; } }
         public Vector3 forward { get { return rotation * Vector3.forward; } }
