@@ -193,12 +193,8 @@ namespace DraroTia.FoliageRendering
 			}
 		}
 
-		private bool InFrustum(int i, Vector3 center, float radius)
+		private static bool InFrustum(Vector4[] planes, Vector3 center, float radius)
 		{
-			Vector4[] planes = {
-				CameraData.frustumPlane0[i], CameraData.frustumPlane1[i], CameraData.frustumPlane2[i],
-				CameraData.frustumPlane3[i], CameraData.frustumPlane4[i], CameraData.frustumPlane5[i]
-			};
 			foreach (Vector4 p in planes)
 			{
 				if (p.x * center.x + p.y * center.y + p.z * center.z + p.w < -radius) {
@@ -215,6 +211,10 @@ namespace DraroTia.FoliageRendering
 			Vector4 calibration = CameraData.calibration[i];
 			bool skipShadows = CameraData.GetCalibrationShadowSkipForIndex(i);
 			float lodBias = QualitySettings.lodBias + calibration.z;
+			Vector4[] planes = {
+				CameraData.frustumPlane0[i], CameraData.frustumPlane1[i], CameraData.frustumPlane2[i],
+				CameraData.frustumPlane3[i], CameraData.frustumPlane4[i], CameraData.frustumPlane5[i]
+			};
 			int levelCount = rd.draw.levels.Count;
 			// One list per LOD level, for instances without (0) and with (1) shadows.
 			var kept = new List<Matrix4x4>[levelCount, 2];
@@ -230,7 +230,7 @@ namespace DraroTia.FoliageRendering
 					continue;
 				}
 				float scale = Mathf.Max(Mathf.Max(((Vector3)m.GetColumn(0)).magnitude, ((Vector3)m.GetColumn(1)).magnitude), ((Vector3)m.GetColumn(2)).magnitude);
-				if (!InFrustum(i, m.MultiplyPoint(rd.meshCenter), rd.meshRadius * scale)) {
+				if (!InFrustum(planes, m.MultiplyPoint(rd.meshCenter), rd.meshRadius * scale)) {
 					continue;
 				}
 				float relativeHeight = rd.draw.lodSize * scale / (2f * distance * fovTangent);
