@@ -94,7 +94,12 @@ namespace DraroTia.FoliageRendering
 
 		public void UnregisterCamera(Camera camera)
 		{
-			RemoveCameraAt(_cameras.FindIndex(c => c != null && c.Camera == camera));
+			RemoveCameraAt(IndexOf(camera));
+		}
+
+		private int IndexOf(Camera camera)
+		{
+			return _cameras.FindIndex(c => c != null && c.Camera == camera);
 		}
 
 		private void RemoveCameraAt(int index)
@@ -278,7 +283,7 @@ namespace DraroTia.FoliageRendering
 
 		private void OnPreRenderCamera(Camera camera)
 		{
-			int index = _cameras.FindIndex(c => c != null && c.Camera == camera);
+			int index = IndexOf(camera);
 			if (index >= 0 && CameraData.GetCalibrationInversionForIndex(index)) {
 				_priorInvertCulling = GL.invertCulling;
 				_invertedCamera = camera;
