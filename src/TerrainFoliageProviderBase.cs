@@ -414,7 +414,8 @@ namespace DraroTia.FoliageRendering
             mpb.SetInt("_FR", 1);
 
             if ((materialOptions.extraTextureOptions == null || materialOptions.extraTextureOptions.Count == 0) &&
-                !materialOptions.supplyHeightmaps && materialOptions.albedoMapGeneration == TerrainFoliageProvider.AlbedoGenerationRes.None)
+                !materialOptions.supplyHeightmaps && !materialOptions.supplyNormalmaps && materialOptions.extraDataOptions == null &&
+                materialOptions.albedoMapGeneration == TerrainFoliageProvider.AlbedoGenerationRes.None)
             {
                 return mpb;
             }

@@ -103,16 +103,31 @@ namespace FoliageRenderer.Tests
         }
 
         [Fact]
-        public void OnlyTheFrFlagWithoutOptionsToSupply()
+        public void OnlyTheFrFlagWithoutOptionsToSupplyAndNormalsOrExtraDataAlonePassThrough()
         {
-            var go = new GameObject("Terrain");
-            go.AddComponent<Terrain>().terrainData = new TerrainData();
-            var foliage = go.AddComponent<TerrainFoliageProvider>();
+            var grid = Grid();
+            var c = grid[1, 1];
+            var foliage = c.gameObject.AddComponent<TerrainFoliageProvider>();
             var extra = new GameObject("Extra").AddComponent<PlainProvider>();
             foliage.AddAdditionalProvider(extra);
             foliage.Refresh(true);
             Assert.Equal(1, extra.PropertyBlock.GetInt("_FR"));
             Assert.False(extra.PropertyBlock.HasProperty("_TerrainSize"));
+
+            foliage.materialOptions.supplyNormalmaps = true;
+            foliage.Refresh(true);
+            Assert.True((Vector3)extra.PropertyBlock.GetVector("_TerrainSize") == c.terrainData.size);
+            Assert.True((Vector3)extra.PropertyBlock.GetVector("_TerrainPosition") == c.transform.position);
+            Assert.Same(c.normalmapTexture, extra.PropertyBlock.GetTexture("_TerrainNormalC"));
+            Assert.Same(grid[1, 2].normalmapTexture, extra.PropertyBlock.GetTexture("_TerrainNormalU"));
+
+            var config = ScriptableObject.CreateInstance<TerrainExtraDataConfig>();
+            Set(config, "exportTerrainSize", PropertyMode.Basic);
+            Set(config, "terrainSize", Config("size"));
+            foliage.materialOptions = new MaterialOptions { extraDataOptions = config };
+            extra.PropertyBlock.Clear();
+            foliage.Refresh(true);
+            Assert.True((Vector3)extra.PropertyBlock.GetVector("size_basic") == c.terrainData.size);
         }
 
         [Fact]
