@@ -266,6 +266,10 @@ namespace DraroTia.FoliageRendering
 					Matrix4x4[] instances = kept[level, shadow].ToArray();
 					foreach (DrawMesh dm in rd.draw.levels[level].meshes)
 					{
+						// a shadow-only mesh without its shadow has nothing to draw
+						if (shadow == 0 && dm.renderParams.shadowCastingMode == ShadowCastingMode.ShadowsOnly) {
+							continue;
+						}
 						for (int sub = 0; sub < dm.mesh.subMeshCount; sub++)
 						{
 							RenderParams rp = dm.renderParams;

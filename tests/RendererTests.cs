@@ -50,6 +50,14 @@ namespace FoliageRenderer.Tests
             IndirectRenderer.instance.Unregister("bushes");
             Frames(1);
             Assert.Empty(cam.Camera.rendered);
+
+            var proxy = Prefab("proxy");
+            proxy.GetComponent<MeshRenderer>().shadowCastingMode = ShadowCastingMode.ShadowsOnly;
+            Register("proxies", proxy, Options(100, 25), new Vector3(0, 0, 8), new Vector3(0, 0, 40));
+            Frames(1);
+            var shadowOnly = Assert.Single(cam.Camera.rendered);
+            Assert.Equal(ShadowCastingMode.ShadowsOnly, shadowOnly.shadowCastingMode);
+            Assert.True(shadowOnly.matrices.Single().GetPosition() == new Vector3(0, 0, 8));
         }
 
         [Fact]
