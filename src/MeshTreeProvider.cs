@@ -504,7 +504,9 @@ namespace DraroTia.FoliageRendering
                             };
                         }
                         op2.maxDistanceWorking = dist2;
-                        Draw.AddToDrawList(_prefabs[i], _drawList, bakedMatrixData, new RenderParams(), rangeBounds, op2, Matrix4x4.identity);
+                        op2.shadowDistance = GetTreeShadowDistance(op2, IndirectDrawManager.instance.treeDrawType.drawOptions);
+                        op2.worldYClipHeight = Bounds.min.y;
+                        Draw.AddToDrawList(_prefabs[i], _drawList, bakedMatrixData, new RenderParams() { matProps = sharedBlock }, rangeBounds, op2, Matrix4x4.identity);
 
                         // setup bakedMatrices buffer
                         NativeList<Matrix4x4> bm = bakedMatrices[i];
@@ -687,13 +689,7 @@ namespace DraroTia.FoliageRendering
                         go.transform.localPosition = m.GetColumn(3);
                         go.transform.localScale = new Vector3(m.GetColumn(0).magnitude, m.GetColumn(1).magnitude, m.GetColumn(2).magnitude);
 
-                        float w = math.sqrt(1.0f + m.m00 + m.m11 + m.m22) / 2.0f;
-                        go.transform.localRotation = new Quaternion(
-                            (m.m21 - m.m12) / (4.0f * w),
-                            (m.m02 - m.m20) / (4.0f * w),
-                            (m.m10 - m.m01) / (4.0f * w),
-                            w
-                            );
+                        go.transform.localRotation = m.rotation;
 
                         trs[j] = go.transform;
                         go.transform.parent = _colliderParent;
@@ -709,8 +705,10 @@ namespace DraroTia.FoliageRendering
             if (_colliderParent != null)
             {
                 Destroy(_colliderParent.gameObject);
+                _colliderParent = null;
             }
             colliders = null;
+            _hasColliders = false;
         }
     }
 }

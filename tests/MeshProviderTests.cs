@@ -31,30 +31,55 @@ namespace FoliageRenderer.Tests
         }
 
         [Fact]
-        public void ScattersTreesOverTheMeshAndBuildsColliders()
+        public void ScattersTreesOverTheMeshWithShadowsClipAndBlockAndBuildsCollidersOnEachRefresh()
         {
             Manager();
             var cam = Camera(new Vector3(0, 30, -30), new Vector3(0, 5, 0));
             var root = MeshObject();
+            var low = new GameObject("Low");
+            low.transform.parent = root.transform;
+            low.transform.localPosition = new Vector3(0, -25, 0);
+            low.AddComponent<MeshFilter>().sharedMesh = Quad(20);
+            low.AddComponent<MeshRenderer>();
             var bush = Prefab("bush");
             bush.AddComponent<BoxCollider>().size = new Vector3(1, 2, 1);
             var trees = root.AddComponent<MeshTreeProvider>();
             trees._prefabs.Add(bush);
+            var options = new ProceduralOptions(bush);
+            options.Randomization.scaleRangeX = new Vector2(2, 3);
+            options.Randomization.rotationRangeY = new Vector2(0, 360);
+            Set(trees, "_proceduralOptions", new List<ProceduralOptions> { options });
             Set(trees, "_generateCollidersOnStart", true);
+            trees.PropertyBlock.SetFloat("_Probe", 1);
             root.SetActive(true);
             Frames(2);
 
             var drawn = DrawnOf(cam, bush);
-            Assert.NotEmpty(drawn);
             Assert.All(drawn, m =>
             {
                 var p = m.GetPosition();
-                Assert.InRange(p.x, -10, 10); Assert.InRange(p.z, -10, 10); Assert.InRange(p.y, 4.99f, 5.01f);
+                Assert.InRange(p.x, -10, 10); Assert.InRange(p.z, -10, 10);
+                Assert.True(p.y > 4.99f && p.y < 5.01f || p.y > -20.01f && p.y < -19.99f);
             });
-            var colliders = root.transform.GetChild(1);
+            Assert.Contains(drawn, m => m.GetPosition().y < 0);
+            Assert.Contains(drawn, m => m.GetPosition().y > 0);
+            Assert.All(cam.Camera.rendered, r => Assert.Equal(UnityEngine.Rendering.ShadowCastingMode.On, r.shadowCastingMode));
+            Assert.All(cam.Camera.rendered, r => Assert.Same(trees.PropertyBlock, r.renderParams.matProps));
+
+            trees.Refresh(true);
+            Frames(1);
+            drawn = DrawnOf(cam, bush);
+            var colliders = root.transform.GetChild(2);
             Assert.Equal("Colliders", colliders.gameObject.name);
             Assert.Equal(drawn.Count, colliders.childCount);
-            Assert.True(colliders.GetChild(0).GetComponent<BoxCollider>().size == new Vector3(1, 2, 1));
+            for (int i = 0; i < colliders.childCount; i++)
+            {
+                var c = colliders.GetChild(i);
+                var m = drawn.Single(d => Vector3.Distance(d.GetPosition(), c.position) < 0.001f);
+                Assert.True(Vector3.Angle(c.forward, m.GetColumn(2)) < 0.1f && Vector3.Angle(c.up, m.GetColumn(1)) < 0.1f);
+                Assert.Equal(((Vector3)m.GetColumn(0)).magnitude, c.localScale.x, 4);
+                Assert.True(c.GetComponent<BoxCollider>().size == new Vector3(1, 2, 1));
+            }
         }
 
         [Fact]
@@ -130,6 +155,30 @@ namespace FoliageRenderer.Tests
             Assert.All(drawn, m => Assert.True(Vector3.Distance(m.GetPosition(), new Vector3(-30, 10, -30)) <= 80));
             Assert.Contains(drawn, m => m.GetPosition().x > 0);
             Assert.DoesNotContain(drawn, m => m.GetPosition().x > 40 && m.GetPosition().z > 40);
+        }
+
+        [Fact]
+        public void MeshDetailsUnderAScaledTurnedParentAllLandInCells()
+        {
+            Manager();
+            var cam = Camera(new Vector3(0, 60, 0), new Vector3(0, 5, 0));
+            var parent = new GameObject("Parent");
+            parent.transform.localScale = new Vector3(1.6f, 1, 1.6f);
+            parent.transform.rotation = Quaternion.Euler(0, 20, 0);
+            var root = MeshObject();
+            root.transform.parent = parent.transform;
+            root.transform.localScale = Vector3.one;
+            var flower = Prefab("flower");
+            var details = root.AddComponent<MeshDetailProvider>();
+            details._prefabs.Add(flower);
+            root.SetActive(true);
+            Frames(2);
+
+            var drawn = DrawnOf(cam, flower);
+            var cells = (MeshCells)typeof(MeshDetailProvider).GetProperty("MeshCells", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(details);
+            Assert.Equal(cells.Cells.Sum(c => c.Matrices.Sum(m => m.Length)), drawn.Count);
+            Assert.Contains(drawn, m => m.GetPosition().x > 15);
+            Assert.Contains(drawn, m => m.GetPosition().x < -15);
         }
 
         [Fact]

@@ -181,6 +181,21 @@ namespace UnityEngine
         public void SetColumn(int i, Vector4 c) { this[0, i] = c.x; this[1, i] = c.y; this[2, i] = c.z; this[3, i] = c.w; }
         public Vector3 GetPosition() { return new Vector3(m03, m13, m23); }
 
+        /// <summary>The rotation of a TRS matrix: its columns without their scale, as a quaternion.</summary>
+        public Quaternion rotation
+        {
+            get
+            {
+                Vector3 x = ((Vector3)GetColumn(0)).normalized, y = ((Vector3)GetColumn(1)).normalized, z = ((Vector3)GetColumn(2)).normalized;
+                float t = x.x + y.y + z.z, s;
+                if (t > 0) { s = MathF.Sqrt(1 + t) * 2; return new Quaternion((y.z - z.y) / s, (z.x - x.z) / s, (x.y - y.x) / s, s / 4); }
+                if (x.x > y.y && x.x > z.z) { s = MathF.Sqrt(1 + x.x - y.y - z.z) * 2; return new Quaternion(s / 4, (y.x + x.y) / s, (z.x + x.z) / s, (y.z - z.y) / s); }
+                if (y.y > z.z) { s = MathF.Sqrt(1 + y.y - x.x - z.z) * 2; return new Quaternion((y.x + x.y) / s, s / 4, (z.y + y.z) / s, (z.x - x.z) / s); }
+                s = MathF.Sqrt(1 + z.z - x.x - y.y) * 2;
+                return new Quaternion((z.x + x.z) / s, (z.y + y.z) / s, s / 4, (x.y - y.x) / s);
+            }
+        }
+
         public static Matrix4x4 Scale(Vector3 s) { return new Matrix4x4 { m00 = s.x, m11 = s.y, m22 = s.z, m33 = 1 }; }
         public static Matrix4x4 Translate(Vector3 t) { var m = identity; m.m03 = t.x; m.m13 = t.y; m.m23 = t.z; return m; }
         public static Matrix4x4 Rotate(Quaternion q)
