@@ -104,6 +104,22 @@ namespace DraroTia.FoliageRendering
             return changed;
         }
 
+        /// <summary>
+        /// True when a pass now would find another potentially visible state than the last call
+        /// stored, or, when loaded cells unload, a loaded cell past the unload distance. Nothing
+        /// is stored, so the pass still sees the change.
+        /// </summary>
+        public bool VisibilityChanged(in CameraData cameraData, float maxDistance, float unloadDistance, bool unloadLoaded)
+        {
+            for (int i = 0; i < CellCount; i++)
+            {
+                float distance = NearestCameraDistance(cameraData, i);
+                if ((distance <= maxDistance) != _visible[i] || unloadLoaded && cellLoaders[i].loaded && distance > unloadDistance)
+                    return true;
+            }
+            return false;
+        }
+
         public bool IsPotentiallyVisible(int i)
         {
             return _visible[i];

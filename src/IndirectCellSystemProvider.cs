@@ -124,6 +124,23 @@ namespace DraroTia.FoliageRendering
                 IndirectRenderer.instance.Unregister(ID);
         }
 
+        /// <summary>
+        /// Once the cells are registered, runs the load pass again without a full refresh when the
+        /// cameras' nearness to them has changed: Streaming unloads and loads cells, AtLoad keeps
+        /// them, and the visible cells recombine.
+        /// </summary>
+        protected override void LateUpdate()
+        {
+            base.LateUpdate();
+            if (Enabled && !NeedsRefresh && !IsRefreshing && IndirectRenderer.hasInstance && _cellSystem != null &&
+                _cellSystem.VisibilityChanged(IndirectRenderer.instance.CameraData, MaxDistance, UnloadDistance,
+                    IndirectDrawManager.instance.detailDrawType.cachingMode == CachingMode.Streaming))
+            {
+                IndirectRenderer.instance.Unregister(ID);
+                LoadUnloadDraws(false, PropertyBlock);
+            }
+        }
+
         protected virtual void OnDestroy()
         {
             // fan out so there's one function for the code rather than these two

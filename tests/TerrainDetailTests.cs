@@ -45,8 +45,21 @@ namespace FoliageRenderer.Tests
             Assert.All(drawn, m => Assert.True(Vector3.Distance(m.GetPosition(), new Vector3(32, 10, 32)) <= 80));
             Assert.Equal(4, details.Cells.cellLoaders.Count(l => l.loaded));
 
+            // frames alone follow a moved camera; Streaming unloads the cells left behind
+            cam.transform.position = new Vector3(480, 10, 480);
+            Frames(3);
+            drawn = cam.Camera.rendered.SelectMany(r => r.matrices).ToList();
+            Assert.NotEmpty(drawn);
+            Assert.All(drawn, m => Assert.True(Vector3.Distance(m.GetPosition(), new Vector3(480, 10, 480)) <= 80));
+            Assert.All(Enumerable.Range(0, 64).Where(i => details.Cells.cellLoaders[i].loaded), i => Assert.True(details.Cells.cells[i].x > 384));
+            Assert.Equal(4, details.Cells.cellLoaders.Count(l => l.loaded));
+
             manager.detailDrawType.cachingMode = CachingMode.AtLoad;
             details.Refresh(true);
+            Assert.Equal(64, details.Cells.cellLoaders.Count(l => l.loaded));
+            cam.transform.position = new Vector3(32, 10, 32);
+            Frames(3);
+            Assert.Contains(cam.Camera.rendered.SelectMany(r => r.matrices), m => Vector3.Distance(m.GetPosition(), new Vector3(32, 10, 32)) <= 80);
             Assert.Equal(64, details.Cells.cellLoaders.Count(l => l.loaded));
         }
 
