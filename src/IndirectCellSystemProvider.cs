@@ -125,7 +125,7 @@ namespace DraroTia.FoliageRendering
         }
 
         /// <summary>
-        /// Once the cells are registered, runs the load pass again without a full refresh when the
+        /// After the first pass, runs the load pass again without a full refresh when the
         /// cameras' nearness to them has changed: Streaming unloads and loads cells, AtLoad keeps
         /// them, and the visible cells recombine.
         /// </summary>
