@@ -126,7 +126,7 @@ namespace DraroTia.FoliageRendering
 
         /// <summary>
         /// After the first pass, runs the load pass again without a full refresh when the
-        /// cameras' nearness to them has changed: Streaming unloads and loads cells, AtLoad keeps
+        /// cameras' nearness to its cells has changed: Streaming unloads and loads cells, AtLoad keeps
         /// them, and the visible cells recombine.
         /// </summary>
         protected override void LateUpdate()
