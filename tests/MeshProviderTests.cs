@@ -30,6 +30,11 @@ namespace FoliageRenderer.Tests
             return cam.Camera.rendered.Where(r => r.mesh == mesh).SelectMany(r => r.matrices).ToList();
         }
 
+        static MeshCells CellsOf(MeshDetailProvider details)
+        {
+            return (MeshCells)typeof(MeshDetailProvider).GetProperty("MeshCells", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(details);
+        }
+
         [Fact]
         public void ScattersTreesOverTheMeshWithShadowsClipAndBlockAndBuildsCollidersOnEachRefresh()
         {
@@ -175,7 +180,7 @@ namespace FoliageRenderer.Tests
             Frames(2);
 
             var drawn = DrawnOf(cam, flower);
-            var cells = (MeshCells)typeof(MeshDetailProvider).GetProperty("MeshCells", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(details);
+            var cells = CellsOf(details);
             Assert.Equal(cells.Cells.Sum(c => c.Matrices.Sum(m => m.Length)), drawn.Count);
             Assert.Contains(drawn, m => m.GetPosition().x > 15);
             Assert.Contains(drawn, m => m.GetPosition().x < -15);
@@ -194,7 +199,7 @@ namespace FoliageRenderer.Tests
             options.FilterSet.heightFilter = new Filter { enabled = 1, range = new Vector2(100, 200), weight = 1 };
             Set(details, "_proceduralOptions", new List<ProceduralOptions> { options });
             root.SetActive(true);
-            var cells = (MeshCells)typeof(MeshDetailProvider).GetProperty("MeshCells", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(details);
+            var cells = CellsOf(details);
             Assert.Contains(cells.Cells, c => !c.Empty);
 
             Set(details, "_aggressiveMeshCellPruning", true);
