@@ -60,7 +60,8 @@ namespace DraroTia.FoliageRendering {
 				for(var i = 0; i < length; ++i) {
 					xyz = xyz + position[i];
 				}
-				xyz /= length;
+				if (length > 0)
+					xyz /= length;
 				return new Vector3(xyz.x, xyz.y, xyz.z);
 			}
 		}

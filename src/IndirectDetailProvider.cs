@@ -194,7 +194,8 @@ namespace DraroTia.FoliageRendering
                 float density = DefaultDetailDensity;
                 float YClip = YClipHeight;
                 var worldObjectPosition = Position;
-                // Only the first half of the cells array is walked.
+                // The first half of the cells array holds one centre a cell; the second half
+                // holds their extents.
                 for (int i = 0; i < CellSystem.cells.Length / 2; i++)
                 {
                     bool vis = CellSystem.IsPotentiallyVisible(i);

@@ -373,6 +373,7 @@ namespace DraroTia.FoliageRendering
          if ((changed && _updateOnTransformChanged) || (NeedsChildGather() && _autoGatherChildMeshes))
          {
             AutoGatherMeshes();
+            RebuildBounds();
             this.CellSystem.SetupCells(CellPatchXCount, CellPatchYCount, CellPatchZCount, Bounds);
             MeshCells.ConstructMeshCells(CellPatchXCount, CellPatchYCount, CellPatchZCount, Bounds, _meshSources);
             RefreshMatrices();

@@ -55,7 +55,7 @@ namespace DraroTia.FoliageRendering
          //it's needed for the inspector otherwise.
          meshCache = null;
 
-         if (_providersToTexture.Count > 0 && extraTextureOptions.Count > 0)
+         if (_providersToTexture.Count > 0)
          {
             for (int i = 0, s = _providersToTexture.Count; i < s; i++)
             {
@@ -368,7 +368,7 @@ namespace DraroTia.FoliageRendering
          paintedDensitiesPerProvider = new Dictionary<IndirectProviderBase, Dictionary<Transform, PaintData>>();
          foreach (var paintData in serializedTreeDensities)
          {
-            if (!paintData.parentProvider)
+            if (!paintData.parentProvider || !paintData.parentTransform)
             {
                // harmless but pointless
                continue;
@@ -378,7 +378,7 @@ namespace DraroTia.FoliageRendering
                providerValue = new Dictionary<Transform, PaintData>();
                paintedDensitiesPerProvider.Add(paintData.parentProvider, providerValue);
             }
-            providerValue.Add(paintData.parentTransform, paintData);
+            providerValue[paintData.parentTransform] = paintData;
          }
 
       }

@@ -503,7 +503,10 @@ namespace DraroTia.FoliageRendering
                                 maxDistanceWorking = 100
                             };
                         }
-                        op2.maxDistanceWorking = dist2;
+                        else
+                        {
+                            op2.maxDistanceWorking = dist2;
+                        }
                         op2.shadowDistance = GetTreeShadowDistance(op2, IndirectDrawManager.instance.treeDrawType.drawOptions);
                         op2.worldYClipHeight = Bounds.min.y;
                         Draw.AddToDrawList(_prefabs[i], _drawList, bakedMatrixData, new RenderParams() { matProps = sharedBlock }, rangeBounds, op2, Matrix4x4.identity);
@@ -635,7 +638,7 @@ namespace DraroTia.FoliageRendering
                     mesh = wf.sharedMesh,
                     transform = wf.transform
                 };
-                if (!_meshSources.Contains(b))
+                if (b.mesh != null && !_meshSources.Contains(b))
                 {
                     _meshSources.Add(b);
                 }
@@ -668,11 +671,11 @@ namespace DraroTia.FoliageRendering
             for (int i = 0; i < _prefabs.Count; i++)
             {
                 NativeList<Matrix4x4> mat = bakedMatrices[i];
-                Transform[] trs = new Transform[mat.Length];
+                Transform[] trs = new Transform[mat.IsCreated ? mat.Length : 0];
                 colliders.Add(trs);
 
                 BoxCollider col = _prefabs[i].gameObject.GetComponentInChildren<BoxCollider>();
-                if (col != null)
+                if (col != null && mat.IsCreated)
                 {
                     for (int j = 0; j < mat.Length; j++)
                     {

@@ -49,8 +49,10 @@ namespace DraroTia.FoliageRendering
         
         void PrepareVertices()
         {
-            treeDensities = new NativeArray<float>(VertexCount * treeChannels, Allocator.Persistent, NativeArrayOptions.UninitializedMemory);
-            detailDensities = new NativeArray<float>(VertexCount * detailChannels, Allocator.Persistent, NativeArrayOptions.UninitializedMemory);
+            if (!treeDensities.IsCreated)
+                treeDensities = new NativeArray<float>(VertexCount * treeChannels, Allocator.Persistent, NativeArrayOptions.UninitializedMemory);
+            if (!detailDensities.IsCreated)
+                detailDensities = new NativeArray<float>(VertexCount * detailChannels, Allocator.Persistent, NativeArrayOptions.UninitializedMemory);
             Deserialize();
         }
 
@@ -65,13 +67,13 @@ namespace DraroTia.FoliageRendering
                 tmp.CopyFrom(treeDensities);
                 treeDensities.Dispose();
 
-                treeDensities = new NativeArray<float>(VertexCount * treeChannels, Allocator.Persistent, NativeArrayOptions.UninitializedMemory);
+                treeDensities = new NativeArray<float>(VertexCount * treeChannels, Allocator.Persistent);
                 NativeArray<float>.Copy(tmp,0, treeDensities,0, tmp.Length);
                 tmp.Dispose();
             }
             else
             {
-                treeDensities = new NativeArray<float>(VertexCount * treeChannels, Allocator.Persistent, NativeArrayOptions.UninitializedMemory);
+                treeDensities = new NativeArray<float>(VertexCount * treeChannels, Allocator.Persistent);
             }
 
             // if we have no detail channels, we want default to be
@@ -99,13 +101,13 @@ namespace DraroTia.FoliageRendering
                 tmp.CopyFrom(detailDensities);
                 detailDensities.Dispose();
 
-                detailDensities = new NativeArray<float>(VertexCount * detailChannels, Allocator.Persistent, NativeArrayOptions.UninitializedMemory);
+                detailDensities = new NativeArray<float>(VertexCount * detailChannels, Allocator.Persistent);
                 NativeArray<float>.Copy(tmp, 0, detailDensities, 0, tmp.Length);
                 tmp.Dispose();
             }
             else
             {
-                detailDensities = new NativeArray<float>(VertexCount * detailChannels, Allocator.Persistent, NativeArrayOptions.UninitializedMemory);
+                detailDensities = new NativeArray<float>(VertexCount * detailChannels, Allocator.Persistent);
             }
 
             if (parentProvider is MeshDetailProvider mdp)
@@ -122,6 +124,8 @@ namespace DraroTia.FoliageRendering
 
         public void PaintTree(int vertex, int id, float weight)
         {
+            if (!treeDensities.IsCreated)
+                PrepareVertices();
             if (id >= treeChannels)
             {
                 for (int i = 0, n = (id - treeChannels) + 1; i < n; i++)
@@ -136,6 +140,8 @@ namespace DraroTia.FoliageRendering
 
         public void PaintDetail(int vertex, int id, float weight)
         {
+            if (!detailDensities.IsCreated)
+                PrepareVertices();
             if (id >= detailChannels)
             {
                 for (int i = 0, n = (id - detailChannels) + 1; i < n; i++)
@@ -149,6 +155,8 @@ namespace DraroTia.FoliageRendering
 
         public void EraseTreeWeights(int vertex)
         {
+            if (!treeDensities.IsCreated)
+                PrepareVertices();
             for (int i = 0; i< treeChannels; i++)
             {
                 treeDensities[(VertexCount * i) + vertex] = 0.0f;
@@ -157,6 +165,8 @@ namespace DraroTia.FoliageRendering
 
         public void EraseDetailWeights(int vertex)
         {
+            if (!detailDensities.IsCreated)
+                PrepareVertices();
             for (int i = 0; i < detailChannels; i++)
             {
                 detailDensities[(VertexCount * i) + vertex] = 0.0f;
@@ -165,11 +175,15 @@ namespace DraroTia.FoliageRendering
 
         public void EraseSelectTree(int vertex, int id)
         {
+            if (!treeDensities.IsCreated)
+                PrepareVertices();
             treeDensities[(VertexCount * id) + vertex] = 0.0f;
         }
 
         public void EraseSelectDetail(int vertex, int id)
         {
+            if (!detailDensities.IsCreated)
+                PrepareVertices();
             detailDensities[(VertexCount * id) + vertex] = 0.0f;
         }
 
@@ -178,7 +192,6 @@ namespace DraroTia.FoliageRendering
             if (!treeDensities.IsCreated)
             {
                 PrepareVertices();
-                return 0.0f;
             }
             if (id >= treeChannels)
             {
@@ -196,7 +209,6 @@ namespace DraroTia.FoliageRendering
             if (!detailDensities.IsCreated)
             {
                 PrepareVertices();
-                return 0.0f;
             }
             if (id >= detailChannels)
             {

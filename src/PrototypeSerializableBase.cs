@@ -100,10 +100,12 @@ namespace DraroTia.FoliageRendering
                             {
                                 if (rend != null)
                                 {
-                                    // The bounds start at the origin with zero size, so
-                                    // encapsulating the renderers' world-space bounds grows them
-                                    // from the origin, and the result always contains the origin.
-                                    _bounds.Encapsulate(rend.bounds);
+                                    // The first renderer's world-space bounds start them, so
+                                    // the result covers the renderers alone.
+                                    if (_bounds.size == Vector3.zero)
+                                        _bounds = rend.bounds;
+                                    else
+                                        _bounds.Encapsulate(rend.bounds);
                                 }
                             }
                         }
@@ -113,7 +115,9 @@ namespace DraroTia.FoliageRendering
                         var rs = prefab.GetComponentsInChildren<Renderer>();
                         foreach (var rend in rs)
                         {
-                            if (rend != null)
+                            if (rend != null && _bounds.size == Vector3.zero)
+                                _bounds = rend.bounds;
+                            else if (rend != null)
                                 _bounds.Encapsulate(rend.bounds);
                         }
                     }

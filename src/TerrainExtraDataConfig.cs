@@ -78,9 +78,9 @@ namespace DraroTia.FoliageRendering
 					if(tn != null)
 					{
 						block.SetVector(terrainSize.PropertyU, tn.terrainData.size);
-						if(diagonalUpLeft)
+						if(diagonalUpLeft && tn.leftNeighbor != null)
 							block.SetVector(terrainSize.PropertyUL, tn.leftNeighbor.terrainData.size);
-						if(diagonalUpRight)
+						if(diagonalUpRight && tn.rightNeighbor != null)
 							block.SetVector(terrainSize.PropertyUR, tn.rightNeighbor.terrainData.size);
 					}
 
@@ -88,9 +88,9 @@ namespace DraroTia.FoliageRendering
 					if(bn != null)
 					{
 						block.SetVector(terrainSize.PropertyB, bn.terrainData.size);
-						if(diagonalDownLeft)
+						if(diagonalDownLeft && bn.leftNeighbor != null)
 							block.SetVector(terrainSize.PropertyBL, bn.leftNeighbor.terrainData.size);
-						if(diagonalDownRight)
+						if(diagonalDownRight && bn.rightNeighbor != null)
 							block.SetVector(terrainSize.PropertyBR, bn.rightNeighbor.terrainData.size);
 					}
 				}
@@ -116,9 +116,9 @@ namespace DraroTia.FoliageRendering
 					if(tn != null)
 					{
 						block.SetFloat(terrainHeight.PropertyU, tn.terrainData.heightmapScale.y);
-						if(diagonalUpLeft)
+						if(diagonalUpLeft && tn.leftNeighbor != null)
 							block.SetFloat(terrainHeight.PropertyUL, tn.leftNeighbor.terrainData.heightmapScale.y);
-						if(diagonalUpRight)
+						if(diagonalUpRight && tn.rightNeighbor != null)
 							block.SetFloat(terrainHeight.PropertyUR, tn.rightNeighbor.terrainData.heightmapScale.y);
 					}
 
@@ -126,9 +126,9 @@ namespace DraroTia.FoliageRendering
 					if(bn != null)
 					{
 						block.SetFloat(terrainHeight.PropertyB, bn.terrainData.heightmapScale.y);
-						if(diagonalDownLeft)
+						if(diagonalDownLeft && bn.leftNeighbor != null)
 							block.SetFloat(terrainHeight.PropertyBL, bn.leftNeighbor.terrainData.heightmapScale.y);
-						if(diagonalDownRight)
+						if(diagonalDownRight && bn.rightNeighbor != null)
 							block.SetFloat(terrainHeight.PropertyBR, bn.rightNeighbor.terrainData.heightmapScale.y);
 					}
 				}
@@ -154,9 +154,9 @@ namespace DraroTia.FoliageRendering
 					if(tn != null)
 					{
 						block.SetVector(terrainPosition.PropertyU, tn.transform.position);
-						if(diagonalUpLeft)
+						if(diagonalUpLeft && tn.leftNeighbor != null)
 							block.SetVector(terrainPosition.PropertyUL, tn.leftNeighbor.transform.position);
-						if(diagonalUpRight)
+						if(diagonalUpRight && tn.rightNeighbor != null)
 							block.SetVector(terrainPosition.PropertyUR, tn.rightNeighbor.transform.position);
 					}
 
@@ -164,9 +164,9 @@ namespace DraroTia.FoliageRendering
 					if(bn != null)
 					{
 						block.SetVector(terrainPosition.PropertyB, bn.transform.position);
-						if(diagonalDownLeft)
+						if(diagonalDownLeft && bn.leftNeighbor != null)
 							block.SetVector(terrainPosition.PropertyBL, bn.leftNeighbor.transform.position);
-						if(diagonalDownRight)
+						if(diagonalDownRight && bn.rightNeighbor != null)
 							block.SetVector(terrainPosition.PropertyBR, bn.rightNeighbor.transform.position);
 					}
 				}
@@ -192,9 +192,9 @@ namespace DraroTia.FoliageRendering
 					if(tn != null)
 					{
 						block.SetFloat(terrainYOffset.PropertyU, tn.transform.position.y);
-						if(diagonalUpLeft)
+						if(diagonalUpLeft && tn.leftNeighbor != null)
 							block.SetFloat(terrainYOffset.PropertyUL, tn.leftNeighbor.transform.position.y);
-						if(diagonalUpRight)
+						if(diagonalUpRight && tn.rightNeighbor != null)
 							block.SetFloat(terrainYOffset.PropertyUR, tn.rightNeighbor.transform.position.y);
 					}
 
@@ -202,9 +202,9 @@ namespace DraroTia.FoliageRendering
 					if(bn != null)
 					{
 						block.SetFloat(terrainYOffset.PropertyB, bn.transform.position.y);
-						if(diagonalDownLeft)
+						if(diagonalDownLeft && bn.leftNeighbor != null)
 							block.SetFloat(terrainYOffset.PropertyBL, bn.leftNeighbor.transform.position.y);
-						if(diagonalDownRight)
+						if(diagonalDownRight && bn.rightNeighbor != null)
 							block.SetFloat(terrainYOffset.PropertyBR, bn.rightNeighbor.transform.position.y);
 					}
 				}

@@ -59,6 +59,7 @@ namespace DraroTia.FoliageRendering
 			if (albedoTexture != null)
 			{
 				albedoTexture.Release(); 
+				DestroyImmediate(albedoTexture);
 				albedoTexture = null;
 			}
 			var splatMaps = Terrain.terrainData.alphamapTextures;
@@ -182,12 +183,16 @@ namespace DraroTia.FoliageRendering
 
             mergeMat.SetTexture("_Albedo0", rt0);
             mergeMat.SetTexture("_Albedo1", rt1);
-            RenderTexture.active = rt0;
-			Graphics.Blit(null, rt0, mergeMat);
+            var merged = new RenderTexture(res, res, 0, RenderTextureFormat.ARGB32, RenderTextureReadWrite.sRGB);
+            merged.Create();
+            RenderTexture.active = merged;
+			Graphics.Blit(null, merged, mergeMat);
 			
-			albedoTexture = rt0;
+			albedoTexture = merged;
 
             RenderTexture.active = null;
+            rt0.Release();
+            DestroyImmediate(rt0);
 			if (!Application.isPlaying) 
 			{
                 rt1.Release();
@@ -326,6 +331,8 @@ namespace DraroTia.FoliageRendering
             if (albedoTexture != null)
             {
                 albedoTexture.Release();
+                DestroyImmediate(albedoTexture);
+                albedoTexture = null;
             }
 		}
 
@@ -690,7 +697,6 @@ namespace DraroTia.FoliageRendering
 				}
 				if (!customDR && _terrain.bottomNeighbor.rightNeighbor != null)
 				{                        
-				    customDR = true;
 				    if (hasHeight)
 				    {
 				        mpb.SetTexture(_TerrainHeightBR, _terrain.bottomNeighbor.rightNeighbor.terrainData.heightmapTexture);

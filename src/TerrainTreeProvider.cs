@@ -41,12 +41,13 @@ namespace DraroTia.FoliageRendering {
 				return _terrain;
 			}
 			set {
-				// Only a different terrain resets the caches; assigning the same one again keeps
-				// them.
+				// Only a different terrain resets the caches, its instances included; assigning
+				// the same one again keeps them.
 				if(_terrain != value) {
 					_terrain = value;
-					_terrainData = value.terrainData;
+					_terrainData = value != null ? value.terrainData : null;
 					_bounds = BoundsForTerrain(_terrain);
+					_cachedInstanceArray = null;
 				}
 			}
 		}
@@ -159,7 +160,8 @@ namespace DraroTia.FoliageRendering {
 
 		protected override TreeInstance[] TreeInstanceArray {
 			get {
-				// Stays cached until OnTerrainChanged clears it after a relevant change.
+				// Stays cached until OnTerrainChanged clears it after a relevant change, or another
+				// terrain is assigned.
 				if (_cachedInstanceArray != null) {
 					return _cachedInstanceArray;
 				}

@@ -93,6 +93,7 @@ namespace FoliageRenderer.Tests
             Manager();
             var cam = Camera(new Vector3(0, 30, -30), new Vector3(0, 5, 0));
             var root = MeshObject();
+            new GameObject("No mesh").AddComponent<MeshFilter>().transform.parent = root.transform;
             var bush = Prefab("bush");
             var trees = root.AddComponent<MeshTreeProvider>();
             trees._prefabs.Add(bush);
@@ -160,6 +161,15 @@ namespace FoliageRenderer.Tests
             Assert.All(drawn, m => Assert.True(Vector3.Distance(m.GetPosition(), new Vector3(-30, 10, -30)) <= 80));
             Assert.Contains(drawn, m => m.GetPosition().x > 0);
             Assert.DoesNotContain(drawn, m => m.GetPosition().x > 40 && m.GetPosition().z > 40);
+
+            // a child mesh added later, above the cells' bounds, is covered by new cells
+            var above = new GameObject("Above");
+            above.transform.parent = root.transform;
+            above.transform.localPosition = new Vector3(0, 15, 0);
+            above.AddComponent<MeshFilter>().sharedMesh = Quad(20);
+            above.AddComponent<MeshRenderer>();
+            Frames(2);
+            Assert.Contains(DrawnOf(cam, flower), m => m.GetPosition().y > 19);
         }
 
         [Fact]

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Reflection;
 using DraroTia.FoliageRendering;
 using DraroTia.MicroSplat;
 using UnityEngine;
@@ -54,6 +55,9 @@ namespace FoliageRenderer.Tests
             paint.PaintDetail(2, 0, 0.75f);
             source.OnBeforeSerialize();
             Assert.False(paint.detailDensities.IsCreated);
+            var serialized = (List<PaintData>)typeof(MeshSource).GetField("serializedTreeDensities", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(source);
+            serialized.Insert(0, new PaintData(4, provider));
+            serialized.Insert(0, new PaintData(4, provider) { parentTransform = child.transform });
             source.OnAfterDeserialize();
             Assert.Equal(0.75f, source.GetPaintData(provider, child.transform).GetDetailWeight(2, 0));
 
@@ -86,6 +90,9 @@ namespace FoliageRenderer.Tests
             paint.PaintDetail(0, 4, 1);
             paint.BeforeSerialize();
             Assert.False(paint.treeDensities.IsCreated);
+            paint.PaintTree(2, 1, 0.25f);
+            Assert.Equal((1f, 0.25f), (paint.GetDetailWeight(0, 4), paint.GetTreeWeight(2, 1)));
+            paint.BeforeSerialize();
             paint.Deserialize();
             Assert.Equal(1, paint.GetDetailWeight(0, 4));
         }

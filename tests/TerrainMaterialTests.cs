@@ -100,6 +100,9 @@ namespace FoliageRenderer.Tests
 
             centre.enabled = false;
             Assert.True(grid[1, 1].drawTreesAndFoliage);
+            centre.enabled = true;
+            centre.Refresh(true);
+            Assert.True(centre.AlbedoTexture.IsCreated);
         }
 
         [Fact]
@@ -161,6 +164,11 @@ namespace FoliageRenderer.Tests
             Assert.False(block.HasProperty("terrainPosition_propertyUR"));
             Assert.Equal(grid[2, 0].transform.position.y, block.GetFloat("terrainYOffset_propertyBR"));
             Assert.Equal(grid[1, 0].transform.position.y, block.GetFloat("terrainYOffset_propertyB"));
+
+            block = new MaterialPropertyBlock();
+            config.ProcessConfigForMaterialPropertyBlock(block, grid[0, 1]);
+            Assert.True((Vector3)block.GetVector("terrainPosition_propertyUR") == grid[1, 2].transform.position);
+            Assert.False(block.HasProperty("terrainSize_propertyUL") || block.HasProperty("terrainHeight_propertyBL") || block.HasProperty("terrainYOffset_propertyUL"));
         }
     }
 }

@@ -35,6 +35,15 @@ namespace FoliageRenderer.Tests
             data.treeInstances = more.ToArray();
             Frames(1);
             Assert.Equal(2, Drawn(cam, pineMesh));
+
+            // another terrain: its own instances are drawn, index 0 still skipped
+            var other = new GameObject("Other").AddComponent<Terrain>();
+            other.terrainData = new TerrainData { size = data.size, treePrototypes = data.treePrototypes };
+            other.terrainData.treeInstances = new[] { data.treeInstances[0], data.treeInstances[2] };
+            trees.Terrain = other;
+            trees.Refresh(true);
+            Frames(1);
+            Assert.Equal((0, 1), (Drawn(cam, oakMesh), Drawn(cam, pineMesh)));
         }
     }
 }
