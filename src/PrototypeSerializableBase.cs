@@ -115,10 +115,13 @@ namespace DraroTia.FoliageRendering
                         var rs = prefab.GetComponentsInChildren<Renderer>();
                         foreach (var rend in rs)
                         {
-                            if (rend != null && _bounds.size == Vector3.zero)
-                                _bounds = rend.bounds;
-                            else if (rend != null)
-                                _bounds.Encapsulate(rend.bounds);
+                            if (rend != null)
+                            {
+                                if (_bounds.size == Vector3.zero)
+                                    _bounds = rend.bounds;
+                                else
+                                    _bounds.Encapsulate(rend.bounds);
+                            }
                         }
                     }
                 }
