@@ -46,7 +46,7 @@ namespace DraroTia.FoliageRendering
 
                 // Starts from a spin about the up axis only; the ground tilt is applied on top of
                 // it.
-                var orientation = Quaternion.Euler(0, toRender.rotationY * 57.29578f, 0);
+                var orientation = Quaternion.Euler(0, toRender.rotationY * Mathf.Rad2Deg, 0);
                 // An align of 0 keeps plants upright and 1 points them along the normal. At 0.5
                 // the target up vector sits halfway between world up and the normal, e.g. a normal
                 // of (1,0,0) gives (0.5,0.5,0).
@@ -277,8 +277,7 @@ namespace DraroTia.FoliageRendering
                                         // (0.75,1.5,0.75).
                                         b.extents += objectBounds.extents * 1.5f;   // whole detail things can stick out a bit
 
-                                        float alignment = 0;
-                                        alignment = proto.alignToGround;
+                                        float alignment = proto.alignToGround;
 
                                         DetailJobHolder jh = ConstructDetailJobHolder(proto, detailTransforms, arr, mtxs, b, loader, renderParams, detailO, proto.prototype, alignment);
 

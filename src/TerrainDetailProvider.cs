@@ -168,10 +168,7 @@ namespace DraroTia.FoliageRendering
 
         protected override DetailInstanceTransform[] GetDetailTransforms(int x, int y, int z, int layer, float density, out Bounds bounds)
         {
-            Bounds b;
-            var instances = TerrainData.ComputeDetailInstanceTransforms(x, z, layer, density, out b);
-            bounds = b;
-            return instances;
+            return TerrainData.ComputeDetailInstanceTransforms(x, z, layer, density, out bounds);
         }
 
         protected override Vector3 GetNormalForPosition(int index, DetailInstanceTransform detail, float3 scalar)
