@@ -6,6 +6,7 @@
  * them all, so the lists keep the same length. Count reads the position list. The average camera
  * position and a cube around it give one bounds covering all cameras.
  */
+using System.Collections.Generic;
 using Unity.Burst;
 using Unity.Collections;
 using Unity.Collections.LowLevel.Unsafe;
@@ -20,22 +21,22 @@ namespace DraroTia.FoliageRendering {
 	{
 		public int Count => position.Count;
 
-		public System.Collections.Generic.List<Vector4> position = new System.Collections.Generic.List<Vector4>();
-		public System.Collections.Generic.List<float> fov = new System.Collections.Generic.List<float>();
-		public System.Collections.Generic.List<Matrix4x4> viewProjection = new System.Collections.Generic.List<Matrix4x4>();
-		public System.Collections.Generic.List<Vector4> calibration = new System.Collections.Generic.List<Vector4>();
+		public List<Vector4> position = new List<Vector4>();
+		public List<float> fov = new List<float>();
+		public List<Matrix4x4> viewProjection = new List<Matrix4x4>();
+		public List<Vector4> calibration = new List<Vector4>();
 
-		public System.Collections.Generic.List<Vector4> frustumPlane0 = new System.Collections.Generic.List<Vector4>();
+		public List<Vector4> frustumPlane0 = new List<Vector4>();
 
-		public System.Collections.Generic.List<Vector4> frustumPlane1 = new System.Collections.Generic.List<Vector4>();
+		public List<Vector4> frustumPlane1 = new List<Vector4>();
 
-		public System.Collections.Generic.List<Vector4> frustumPlane2 = new System.Collections.Generic.List<Vector4>();
+		public List<Vector4> frustumPlane2 = new List<Vector4>();
 
-		public System.Collections.Generic.List<Vector4> frustumPlane3 = new System.Collections.Generic.List<Vector4>();
+		public List<Vector4> frustumPlane3 = new List<Vector4>();
 
-		public System.Collections.Generic.List<Vector4> frustumPlane4 = new System.Collections.Generic.List<Vector4>();
+		public List<Vector4> frustumPlane4 = new List<Vector4>();
 
-		public System.Collections.Generic.List<Vector4> frustumPlane5 = new System.Collections.Generic.List<Vector4>();
+		public List<Vector4> frustumPlane5 = new List<Vector4>();
 
 		/// <summary>
 		/// Holds the planes of the camera being added or refreshed; its contents only matter within
@@ -187,7 +188,7 @@ namespace DraroTia.FoliageRendering {
 			}
 			// w holds invert culling as 1 or 0; any other value, or an out-of-range index, reads
 			// as false.
-			return calibration[index].w == 1f ? true : false;
+			return calibration[index].w == 1f;
 		}
 		
 		public bool GetCalibrationShadowSkipForIndex(int index) {
@@ -195,7 +196,7 @@ namespace DraroTia.FoliageRendering {
 				return false;
 			}
 			// x holds the shadow skip flag in the same 1-or-0 form.
-			return calibration[index].x == 1f ? true : false;
+			return calibration[index].x == 1f;
 		}
 	}
 }

@@ -7,12 +7,12 @@ namespace DraroTia.FoliageRendering
         public static Bounds TransformBounds(Bounds bounds, Transform transform)
         {
             Vector3 center = transform.TransformPoint(bounds.center);
-            Vector3 vector3_1 = transform.right * bounds.extents.x * transform.lossyScale.x;
-            Vector3 vector3_2 = transform.up * bounds.extents.y * transform.lossyScale.y;
-            Vector3 vector3_3 = transform.forward * bounds.extents.z * transform.lossyScale.z;
-            var xtent = new Vector3(Mathf.Abs(vector3_1.x) + Mathf.Abs(vector3_2.x) + Mathf.Abs(vector3_3.x), Mathf.Abs(vector3_1.y) + Mathf.Abs(vector3_2.y) + Mathf.Abs(vector3_3.y), Mathf.Abs(vector3_1.z) + Mathf.Abs(vector3_2.z) + Mathf.Abs(vector3_3.z));
+            Vector3 right = transform.right * bounds.extents.x * transform.lossyScale.x;
+            Vector3 up = transform.up * bounds.extents.y * transform.lossyScale.y;
+            Vector3 forward = transform.forward * bounds.extents.z * transform.lossyScale.z;
+            var extents = new Vector3(Mathf.Abs(right.x) + Mathf.Abs(up.x) + Mathf.Abs(forward.x), Mathf.Abs(right.y) + Mathf.Abs(up.y) + Mathf.Abs(forward.y), Mathf.Abs(right.z) + Mathf.Abs(up.z) + Mathf.Abs(forward.z));
             
-            return new Bounds(center, xtent * 2.0f);
+            return new Bounds(center, extents * 2.0f);
         }
 
     }
