@@ -119,9 +119,9 @@ namespace DraroTia.FoliageRendering
         /// LoadUnloadDraws passes the prototype's draw options first and the manager's tree draw
         /// options second.
         /// </summary>
-        protected virtual float GetTreeShadowDistance(DrawOptions detailOptions, DrawOptions defaultOptions)
+        protected virtual float GetTreeShadowDistance(DrawOptions treeOptions, DrawOptions defaultOptions)
         {
-            return detailOptions.GetMaxShadowDistance(defaultOptions, null);
+            return treeOptions.GetMaxShadowDistance(defaultOptions, null);
         }
 
         public override void LoadUnloadDraws(bool skipDistanceCheck = false, MaterialPropertyBlock sharedBlock = null)
@@ -153,8 +153,8 @@ namespace DraroTia.FoliageRendering
             }
 
             _treeDrawList.Clear();
-            var instances = TreePrototypeArray;
-            DrawOptions detailOptions = IndirectDrawManager.instance.treeDrawType.drawOptions;
+            var prototypes = TreePrototypeArray;
+            DrawOptions defaultOptions = IndirectDrawManager.instance.treeDrawType.drawOptions;
             // Both jobs read this one native copy of the instances; it and the other TempJob
             // arrays are disposed at the end.
             NativeArray<TreeInstance> t = new NativeArray<TreeInstance>(TreeInstanceArray, Allocator.TempJob);
@@ -170,13 +170,13 @@ namespace DraroTia.FoliageRendering
             // Indexed by prototypeIndex, so every instance's prototypeIndex must be below the
             // prototype count. TempJob memory starts zeroed, which gives each prototype a (0, 0)
             // starting point for the maxima.
-            tdJob.maxSizes = new NativeArray<Vector2>(instances.Length, Allocator.TempJob);
+            tdJob.maxSizes = new NativeArray<Vector2>(prototypes.Length, Allocator.TempJob);
 
             JobHandle h = new JobHandle();
             h = tdJob.Schedule(h);
             // Completed here because the sizes are read on the main thread inside the loop below.
             h.Complete();
-            int p = instances.Length;
+            int p = prototypes.Length;
             Vector3 position = Position;
             float3 size = Size;
             // This one bounds value is shared by the whole loop, so each prototype's expansion
@@ -184,12 +184,12 @@ namespace DraroTia.FoliageRendering
             Bounds bounds = Bounds;
             for (int i = 0; i < p; i++)
             {
-                var ti = instances[i];
+                var prototype = prototypes[i];
                 Bounds mainBounds = _DEFAULT_BOUNDS;
 
                 DrawOptions drawOptions = null;
                 float maxDist = 0;
-                if (IndirectDrawManager.instance.GetDrawData(DrawType.Tree, ti.prefab, out drawOptions, out maxDist, out mainBounds, DrawOptionsTerrain))
+                if (IndirectDrawManager.instance.GetDrawData(DrawType.Tree, prototype.prefab, out drawOptions, out maxDist, out mainBounds, DrawOptionsTerrain))
                 {
                     drawOptions.maxDistanceWorking = maxDist;
 
@@ -202,7 +202,7 @@ namespace DraroTia.FoliageRendering
                     matrixJobs.sourceSize = size;
                     matrixJobs.treeInstances = t;
                     matrixJobs.skips = tdJob.skips;
-                    matrixJobs.prototypeScale = ti.prefab.transform.localScale;
+                    matrixJobs.prototypeScale = prototype.prefab.transform.localScale;
                     matrixJobs.output = dl.AsParallelWriter();
                     int count = t.Length;
                     // Instances are handed to worker threads in batches of 256.
@@ -223,11 +223,11 @@ namespace DraroTia.FoliageRendering
                     drawOptions.useWorldYClip = true;
                     // The provider's own world Y is used as the clip height for every prototype.
                     drawOptions.worldYClipHeight = Position.y;
-                    drawOptions.shadowDistance = GetTreeShadowDistance(drawOptions, detailOptions);
+                    drawOptions.shadowDistance = GetTreeShadowDistance(drawOptions, defaultOptions);
                     
                     // The override mesh replaces the prototype prefab only when the toggle is on
                     // and a mesh is set; a null result skips this prototype's draw.
-                    var prefab = drawOptions.overrideMeshToggle && drawOptions.overrideMesh != null ? drawOptions.overrideMesh : ti.prefab;
+                    var prefab = drawOptions.overrideMeshToggle && drawOptions.overrideMesh != null ? drawOptions.overrideMesh : prototype.prefab;
                     if (prefab)
                     {
                         Draw.AddToDrawList(prefab, _treeDrawList, dl, rp, bounds, drawOptions, Matrix4x4.identity, false);
