@@ -304,7 +304,7 @@ namespace DraroTia.FoliageRendering
                 totalArea.Dispose();
                 areas.Dispose();
 
-                var vertexBuffer = new GraphicsBuffer(GraphicsBuffer.Target.Structured, cache.vertices.Length, sizeof(float));
+                var weightsBuffer = new GraphicsBuffer(GraphicsBuffer.Target.Structured, cache.vertices.Length, sizeof(float));
                 for (int i = 0; i < _prefabs.Count; i++)
                 {
                     if (_proceduralOptions == null)
@@ -328,12 +328,12 @@ namespace DraroTia.FoliageRendering
                     var rand = op.Randomization;
                     var ft = op.FilterSet;
 
-                    int dist = (int)(op.density * area);
+                    int pointCount = (int)(op.density * area);
                     {
                         var scale = ms.transform.localToWorldMatrix.GetColumn(0).magnitude * ms.transform.localToWorldMatrix.GetColumn(1).magnitude * ms.transform.localToWorldMatrix.GetColumn(2).magnitude;
 
                         scale = math.sqrt(scale);
-                        int maxCount = (int)math.round(dist * scale);
+                        int maxCount = (int)math.round(pointCount * scale);
                         maxCount /= 50;
                         if (maxCount == 0)
                         {
@@ -393,18 +393,18 @@ namespace DraroTia.FoliageRendering
                         indicesBuffer.SetData(indices);
                         intervalsBuffer.SetData(intervals);
 
-                        int threadGroups = pointSampling.FindKernel("CSMain");
+                        int kernel = pointSampling.FindKernel("CSMain");
 
-                        pointSampling.SetBuffer(threadGroups, ShaderPrototypeIDs._results, output);
-                        pointSampling.SetBuffer(threadGroups, ShaderPrototypeIDs._heightFilter, heightFilter);
-                        pointSampling.SetBuffer(threadGroups, ShaderPrototypeIDs._slopeFilter, slopeFilter);
-                        pointSampling.SetBuffer(threadGroups, ShaderPrototypeIDs._angleFilter, angleFilter);
-                        pointSampling.SetBuffer(threadGroups, ShaderPrototypeIDs._randomization, randomization);
+                        pointSampling.SetBuffer(kernel, ShaderPrototypeIDs._results, output);
+                        pointSampling.SetBuffer(kernel, ShaderPrototypeIDs._heightFilter, heightFilter);
+                        pointSampling.SetBuffer(kernel, ShaderPrototypeIDs._slopeFilter, slopeFilter);
+                        pointSampling.SetBuffer(kernel, ShaderPrototypeIDs._angleFilter, angleFilter);
+                        pointSampling.SetBuffer(kernel, ShaderPrototypeIDs._randomization, randomization);
 
-                        pointSampling.SetBuffer(threadGroups, ShaderPrototypeIDs._weightNoise, weightNoiseBuffer);
-                        pointSampling.SetBuffer(threadGroups, ShaderPrototypeIDs._heightNoise, heightNoiseBuffer);
-                        pointSampling.SetBuffer(threadGroups, ShaderPrototypeIDs._slopeNoise, slopeNoiseBuffer);
-                        pointSampling.SetBuffer(threadGroups, ShaderPrototypeIDs._angleNoise, angleNoiseBuffer);
+                        pointSampling.SetBuffer(kernel, ShaderPrototypeIDs._weightNoise, weightNoiseBuffer);
+                        pointSampling.SetBuffer(kernel, ShaderPrototypeIDs._heightNoise, heightNoiseBuffer);
+                        pointSampling.SetBuffer(kernel, ShaderPrototypeIDs._slopeNoise, slopeNoiseBuffer);
+                        pointSampling.SetBuffer(kernel, ShaderPrototypeIDs._angleNoise, angleNoiseBuffer);
 
                         pointSampling.SetMatrix(ShaderPrototypeIDs._localToWorld, ms.transform.localToWorldMatrix);
                         pointSampling.SetMatrix(ShaderPrototypeIDs._inverseTransposeLocalToWorld, ms.transform.localToWorldMatrix.inverse.transpose);
@@ -412,47 +412,47 @@ namespace DraroTia.FoliageRendering
                         pointSampling.SetInt(ShaderPrototypeIDs._seed, op.seed);
 
                         pointSampling.SetInt(ShaderPrototypeIDs._intervalsLength, intervals.Length);
-                        pointSampling.SetBuffer(threadGroups, ShaderPrototypeIDs._localVertices, localVertsBuffer);
-                        pointSampling.SetBuffer(threadGroups, ShaderPrototypeIDs._localNormals, normalsBuffer);
-                        pointSampling.SetBuffer(threadGroups, ShaderPrototypeIDs._triangles, indicesBuffer);
-                        pointSampling.SetBuffer(threadGroups, ShaderPrototypeIDs._intervals, intervalsBuffer);
+                        pointSampling.SetBuffer(kernel, ShaderPrototypeIDs._localVertices, localVertsBuffer);
+                        pointSampling.SetBuffer(kernel, ShaderPrototypeIDs._localNormals, normalsBuffer);
+                        pointSampling.SetBuffer(kernel, ShaderPrototypeIDs._triangles, indicesBuffer);
+                        pointSampling.SetBuffer(kernel, ShaderPrototypeIDs._intervals, intervalsBuffer);
                         pointSampling.SetInt(ShaderPrototypeIDs._maxCount, maxCount);
 
 
                         pointSampling.enabledKeywords = null;
-                        bool w = false;
+                        bool localUsePainting = false;
                         if (hasDensityMask && _painted)
                         {
                             if ((vertices.Length * i) < paintData.treeDensities.Length)
                             {
-                                w = true;
-                                vertexBuffer.SetData(paintData.treeDensities, vertices.Length * i, 0, vertices.Length);
+                                localUsePainting = true;
+                                weightsBuffer.SetData(paintData.treeDensities, vertices.Length * i, 0, vertices.Length);
                             }
                         }
 
                         if (hasDensityMask && _painted)
                         {
                             pointSampling.EnableKeyword("_PAINTED");
-                            pointSampling.SetBuffer(threadGroups, ShaderPrototypeIDs._weights, vertexBuffer);
+                            pointSampling.SetBuffer(kernel, ShaderPrototypeIDs._weights, weightsBuffer);
                             pointSampling.SetInt(ShaderPrototypeIDs._paintId, i);
-                            pointSampling.SetInt(ShaderPrototypeIDs._paintLength, vertexBuffer.count);
-                            if (!w)
+                            pointSampling.SetInt(ShaderPrototypeIDs._paintLength, weightsBuffer.count);
+                            if (!localUsePainting)
                             {
                                 pointSampling.SetFloat(ShaderPrototypeIDs._weight, 0.0f);
                             }
                         }
 
                         int threadGroupsX = (int)math.ceil(maxCount / 256.0f);
-                        pointSampling.Dispatch(threadGroups, threadGroupsX, 1, 1);
+                        pointSampling.Dispatch(kernel, threadGroupsX, 1, 1);
 
                         // fetch output.
-                        var results = new GraphicsBuffer(GraphicsBuffer.Target.Raw, 1, sizeof(int));
-                        GraphicsBuffer.CopyCount(output, results, 0);
-                        results.GetData(argCounter);
+                        var countBuffer = new GraphicsBuffer(GraphicsBuffer.Target.Raw, 1, sizeof(int));
+                        GraphicsBuffer.CopyCount(output, countBuffer, 0);
+                        countBuffer.GetData(argCounter);
                         int outputCount = argCounter[0];
 
                         outputCount = math.min(outputCount, maxCount);
-                        results.Dispose();
+                        countBuffer.Dispose();
 
                         NativeArray<Matrix4x4> matrixData = new NativeArray<Matrix4x4>(outputCount, Allocator.Persistent);
                         NativeList<Matrix4x4> bakedMatrixData = new NativeList<Matrix4x4>(outputCount, Allocator.Persistent);
@@ -489,12 +489,12 @@ namespace DraroTia.FoliageRendering
                         Bounds rangeBounds = new Bounds(center, worldSize * 2 + ms.mesh.bounds.extents * math.max(rand.scaleRangeX.y, rand.scaleRangeY.y));
 
                         Bounds b = IndirectProviderBase._DEFAULT_BOUNDS;
-                        DrawOptions op2 = null;
-                        float dist2 = 0.0f;
+                        DrawOptions drawOptions = null;
+                        float drawDistance = 0.0f;
 
-                        if (!IndirectDrawManager.instance.GetDrawData(DrawType.Tree, _prefabs[i], out op2, out dist2, out b, null))
+                        if (!IndirectDrawManager.instance.GetDrawData(DrawType.Tree, _prefabs[i], out drawOptions, out drawDistance, out b, null))
                         {
-                            op2 = new DrawOptions()
+                            drawOptions = new DrawOptions()
                             {
                                 distanceMode = DrawOptions.DistanceMode.Manual,
                                 shadowDistanceMode = DrawOptions.DistanceMode.Manual,
@@ -505,11 +505,11 @@ namespace DraroTia.FoliageRendering
                         }
                         else
                         {
-                            op2.maxDistanceWorking = dist2;
+                            drawOptions.maxDistanceWorking = drawDistance;
                         }
-                        op2.shadowDistance = GetTreeShadowDistance(op2, IndirectDrawManager.instance.treeDrawType.drawOptions);
-                        op2.worldYClipHeight = Bounds.min.y;
-                        Draw.AddToDrawList(_prefabs[i], _drawList, bakedMatrixData, new RenderParams() { matProps = sharedBlock }, rangeBounds, op2, Matrix4x4.identity);
+                        drawOptions.shadowDistance = GetTreeShadowDistance(drawOptions, IndirectDrawManager.instance.treeDrawType.drawOptions);
+                        drawOptions.worldYClipHeight = Bounds.min.y;
+                        Draw.AddToDrawList(_prefabs[i], _drawList, bakedMatrixData, new RenderParams() { matProps = sharedBlock }, rangeBounds, drawOptions, Matrix4x4.identity);
 
                         // setup bakedMatrices buffer
                         NativeList<Matrix4x4> bm = bakedMatrices[i];
@@ -524,7 +524,7 @@ namespace DraroTia.FoliageRendering
                     }
                 }
                 intervals.Dispose();
-                vertexBuffer.Dispose();
+                weightsBuffer.Dispose();
             }
 
 
