@@ -446,7 +446,7 @@ namespace DraroTia.FoliageRendering
          var yCount = CellPatchYCount;
          var zCount = CellPatchZCount;
 
-         bool dist = CellSystem.ComputeCellVisibility(in IndirectRenderer.instance.CameraData, MaxDistance, UnloadDistance);
+         bool combine = CellSystem.ComputeCellVisibility(in IndirectRenderer.instance.CameraData, MaxDistance, UnloadDistance);
          var mode = IndirectDrawManager.instance.detailDrawType.cachingMode;
          RenderParams rp = new RenderParams();
          rp.layer = ObjectLayer;
@@ -531,7 +531,7 @@ namespace DraroTia.FoliageRendering
             }
          }
          // If anything changes this frame be sure to force a camera compute to support terrain shadow multi rendering accuracy.
-         if (((loading > 0) || (unloading > 0)) || dist)
+         if (((loading > 0) || (unloading > 0)) || combine)
          {
             CellSystem.CombineVisibleAndDraw(in IndirectRenderer.instance.CameraData, MaxDistance);
          }
