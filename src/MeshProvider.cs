@@ -204,7 +204,7 @@ namespace DraroTia.FoliageRendering
          var jobNoise = new JobNoise[1];
          var filterOutput = new Filter[1];
          var rndOutput = new Randomization[1];
-         var int4Output = new int[1];
+         var countOutput = new int[1];
 
          var outJobs = new List<DistributionJobHolder>(Cells.Length);
          bool outJobInit = false;
@@ -251,7 +251,7 @@ namespace DraroTia.FoliageRendering
             totalA.Dispose();
             areas.Dispose();
 
-            var localVertices = new GraphicsBuffer(GraphicsBuffer.Target.Structured, outVertices.Length, sizeof(float));
+            var weightsBuffer = new GraphicsBuffer(GraphicsBuffer.Target.Structured, outVertices.Length, sizeof(float));
 
             for (int j = 0; j < prefabs.Count; j++)
             {
@@ -280,16 +280,16 @@ namespace DraroTia.FoliageRendering
                      {
                         pointSampling = Resources.Load<ComputeShader>("FRMDMeshPointFilter");
                      }
-                     GraphicsBuffer tBuff = new GraphicsBuffer(GraphicsBuffer.Target.Append, pointCount, 64);
-                     tBuff.SetCounterValue(0);
-                     GraphicsBuffer tFilter = new GraphicsBuffer(GraphicsBuffer.Target.Structured, 1, Filter.SizeOf());
-                     GraphicsBuffer sFilter = new GraphicsBuffer(GraphicsBuffer.Target.Structured, 1, Filter.SizeOf());
-                     GraphicsBuffer aFilter = new GraphicsBuffer(GraphicsBuffer.Target.Structured, 1, Filter.SizeOf());
-                     GraphicsBuffer rFilter = new GraphicsBuffer(GraphicsBuffer.Target.Structured, 1, Randomization.SizeOf());
-                     GraphicsBuffer outVBuff = new GraphicsBuffer(GraphicsBuffer.Target.Structured, outVertices.Length, 3 * sizeof(float));
-                     GraphicsBuffer outBuff = new GraphicsBuffer(GraphicsBuffer.Target.Structured, outNormals.Length, 3 * sizeof(float));
-                     GraphicsBuffer outTriBuff = new GraphicsBuffer(GraphicsBuffer.Target.Structured, outTriangles.Length, sizeof(int));
-                     GraphicsBuffer outIntBuff = new GraphicsBuffer(GraphicsBuffer.Target.Structured, intervals.Length, sizeof(float));
+                     GraphicsBuffer output = new GraphicsBuffer(GraphicsBuffer.Target.Append, pointCount, sizeof(float) * 16);
+                     output.SetCounterValue(0);
+                     GraphicsBuffer heightFilter = new GraphicsBuffer(GraphicsBuffer.Target.Structured, 1, Filter.SizeOf());
+                     GraphicsBuffer slopeFilter = new GraphicsBuffer(GraphicsBuffer.Target.Structured, 1, Filter.SizeOf());
+                     GraphicsBuffer angleFilter = new GraphicsBuffer(GraphicsBuffer.Target.Structured, 1, Filter.SizeOf());
+                     GraphicsBuffer randomization = new GraphicsBuffer(GraphicsBuffer.Target.Structured, 1, Randomization.SizeOf());
+                     GraphicsBuffer localVertsBuffer = new GraphicsBuffer(GraphicsBuffer.Target.Structured, outVertices.Length, 3 * sizeof(float));
+                     GraphicsBuffer normalsBuffer = new GraphicsBuffer(GraphicsBuffer.Target.Structured, outNormals.Length, 3 * sizeof(float));
+                     GraphicsBuffer trianglesBuffer = new GraphicsBuffer(GraphicsBuffer.Target.Structured, outTriangles.Length, sizeof(int));
+                     GraphicsBuffer intervalsBuffer = new GraphicsBuffer(GraphicsBuffer.Target.Structured, intervals.Length, sizeof(float));
 
                      GraphicsBuffer weightNoise = new GraphicsBuffer(GraphicsBuffer.Target.Structured, 1, JobNoise.SizeOf());
                      GraphicsBuffer heightNoise = new GraphicsBuffer(GraphicsBuffer.Target.Structured, 1, JobNoise.SizeOf());
@@ -306,28 +306,28 @@ namespace DraroTia.FoliageRendering
                      heightNoise.SetData(jobNoise);
 
                      filterOutput[0] = filterSet.heightFilter;
-                     tFilter.SetData(filterOutput);
+                     heightFilter.SetData(filterOutput);
                      filterOutput[0] = filterSet.slopeFilter;
-                     sFilter.SetData(filterOutput);
+                     slopeFilter.SetData(filterOutput);
                      filterOutput[0] = filterSet.angleFilter;
-                     aFilter.SetData(filterOutput);
+                     angleFilter.SetData(filterOutput);
 
 
 
                      rndOutput[0] = rnd;
-                     rFilter.SetData(rndOutput);
+                     randomization.SetData(rndOutput);
 
-                     outVBuff.SetData(outVertices);
-                     outBuff.SetData(outNormals);
-                     outTriBuff.SetData(outTriangles);
-                     outIntBuff.SetData(intervals);
+                     localVertsBuffer.SetData(outVertices);
+                     normalsBuffer.SetData(outNormals);
+                     trianglesBuffer.SetData(outTriangles);
+                     intervalsBuffer.SetData(intervals);
 
                      var k = pointSampling.FindKernel("CSMain");
-                     pointSampling.SetBuffer(k, ShaderPrototypeIDs._results, tBuff);
-                     pointSampling.SetBuffer(k, ShaderPrototypeIDs._heightFilter, tFilter);
-                     pointSampling.SetBuffer(k, ShaderPrototypeIDs._slopeFilter, sFilter);
-                     pointSampling.SetBuffer(k, ShaderPrototypeIDs._angleFilter, aFilter);
-                     pointSampling.SetBuffer(k, ShaderPrototypeIDs._randomization, rFilter);
+                     pointSampling.SetBuffer(k, ShaderPrototypeIDs._results, output);
+                     pointSampling.SetBuffer(k, ShaderPrototypeIDs._heightFilter, heightFilter);
+                     pointSampling.SetBuffer(k, ShaderPrototypeIDs._slopeFilter, slopeFilter);
+                     pointSampling.SetBuffer(k, ShaderPrototypeIDs._angleFilter, angleFilter);
+                     pointSampling.SetBuffer(k, ShaderPrototypeIDs._randomization, randomization);
                      pointSampling.SetBuffer(k, ShaderPrototypeIDs._weightNoise, weightNoise);
                      pointSampling.SetBuffer(k, ShaderPrototypeIDs._heightNoise, heightNoise);
                      pointSampling.SetBuffer(k, ShaderPrototypeIDs._slopeNoise, slopeNoise);
@@ -338,10 +338,10 @@ namespace DraroTia.FoliageRendering
                      pointSampling.SetInt(ShaderPrototypeIDs._seed, layerSettings.seed);
                      pointSampling.SetInt(ShaderPrototypeIDs._intervalsLength, intervals.Length);
 
-                     pointSampling.SetBuffer(k, ShaderPrototypeIDs._localVertices, outVBuff);
-                     pointSampling.SetBuffer(k, ShaderPrototypeIDs._localNormals, outBuff);
-                     pointSampling.SetBuffer(k, ShaderPrototypeIDs._triangles, outTriBuff);
-                     pointSampling.SetBuffer(k, ShaderPrototypeIDs._intervals, outIntBuff);
+                     pointSampling.SetBuffer(k, ShaderPrototypeIDs._localVertices, localVertsBuffer);
+                     pointSampling.SetBuffer(k, ShaderPrototypeIDs._localNormals, normalsBuffer);
+                     pointSampling.SetBuffer(k, ShaderPrototypeIDs._triangles, trianglesBuffer);
+                     pointSampling.SetBuffer(k, ShaderPrototypeIDs._intervals, intervalsBuffer);
                      pointSampling.SetInt(ShaderPrototypeIDs._maxCount, pointCount);
                      pointSampling.enabledKeywords = null;
                      bool localUsePainting = false;
@@ -350,15 +350,15 @@ namespace DraroTia.FoliageRendering
                         if (outVertices.Length * j < paintData.detailDensities.Length)
                         {
                            localUsePainting = true;
-                           localVertices.SetData(paintData.detailDensities, outVertices.Length * j, 0, outVertices.Length);
+                           weightsBuffer.SetData(paintData.detailDensities, outVertices.Length * j, 0, outVertices.Length);
                         }
                      }
                      if (usePainting && painted)
                      {
                         pointSampling.EnableKeyword("_PAINTED");
-                        pointSampling.SetBuffer(k, ShaderPrototypeIDs._weights, localVertices);
+                        pointSampling.SetBuffer(k, ShaderPrototypeIDs._weights, weightsBuffer);
                         pointSampling.SetInt(ShaderPrototypeIDs._paintId, j);
-                        pointSampling.SetInt(ShaderPrototypeIDs._paintLength, localVertices.count);
+                        pointSampling.SetInt(ShaderPrototypeIDs._paintLength, weightsBuffer.count);
                         if (!localUsePainting)
                         {
                            pointSampling.SetFloat(ShaderPrototypeIDs._weight, 0.0f);
@@ -368,9 +368,9 @@ namespace DraroTia.FoliageRendering
                      pointSampling.Dispatch(k, groups, 1, 1);
 
                      GraphicsBuffer atomicCountBuffer = new GraphicsBuffer(GraphicsBuffer.Target.IndirectArguments, 1, sizeof(int));
-                     GraphicsBuffer.CopyCount(tBuff, atomicCountBuffer, 0);
-                     atomicCountBuffer.GetData(int4Output);
-                     int resultCount = int4Output[0];
+                     GraphicsBuffer.CopyCount(output, atomicCountBuffer, 0);
+                     atomicCountBuffer.GetData(countOutput);
+                     int resultCount = countOutput[0];
                      resultCount = math.min(resultCount, pointCount);
                      atomicCountBuffer.Dispose();
 
@@ -379,7 +379,7 @@ namespace DraroTia.FoliageRendering
                      {
                         totalMatrices += resultCount;
                         totalPerPrefab[j] += resultCount;
-                        var req = AsyncGPUReadback.RequestIntoNativeArray(ref outLocalMatrices, tBuff, resultCount * 16 * 4, 0);
+                        var req = AsyncGPUReadback.RequestIntoNativeArray(ref outLocalMatrices, output, resultCount * 16 * sizeof(float), 0);
                         req.WaitForCompletion();
 
                         // distribute!
@@ -417,14 +417,14 @@ namespace DraroTia.FoliageRendering
                                  CellBounds = Cells[c].Bounds
                               };
                               var handle = cellJob.Schedule();
-                              var j_output = new DistributionJobHolder
+                              var jobHolder = new DistributionJobHolder
                               {
                                  Handle = handle,
                                  Job = cellJob,
                                  Layer = j,
                                  CellID = c
                               };
-                              outJobs.Add(j_output);
+                              outJobs.Add(jobHolder);
                            }
                         }
 
@@ -433,15 +433,15 @@ namespace DraroTia.FoliageRendering
                      {
                         outLocalMatrices.Dispose();
                      }
-                     tBuff.Dispose();
-                     tFilter.Dispose();
-                     aFilter.Dispose();
-                     sFilter.Dispose();
-                     rFilter.Dispose();
-                     outVBuff.Dispose();
-                     outBuff.Dispose();
-                     outTriBuff.Dispose();
-                     outIntBuff.Dispose();
+                     output.Dispose();
+                     heightFilter.Dispose();
+                     angleFilter.Dispose();
+                     slopeFilter.Dispose();
+                     randomization.Dispose();
+                     localVertsBuffer.Dispose();
+                     normalsBuffer.Dispose();
+                     trianglesBuffer.Dispose();
+                     intervalsBuffer.Dispose();
 
                      weightNoise.Dispose();
                      heightNoise.Dispose();
@@ -453,7 +453,7 @@ namespace DraroTia.FoliageRendering
                }
             }
             intervals.Dispose();
-            localVertices.Dispose();
+            weightsBuffer.Dispose();
 
 
          }
