@@ -125,7 +125,7 @@ namespace DraroTia.FoliageRendering
 		)
 		{
             int firstCount = 16; // textures we can pack first pass
-            int secondCount = 4; // textures we can pack second pass
+            int controlCount = 4; // control maps we can pack first pass
             Shader first = Resources.Load<Shader>("FoliageRendererAlbedoGenHalf");
             Material firstMat = new Material(first);
             Material secondMat = new Material(first);
@@ -147,7 +147,7 @@ namespace DraroTia.FoliageRendering
 					firstMat.SetTextureScale(propName, numTiles / layer.tileSize);
 				}
 			}
-            for (int i = 0; i < secondCount; ++i)
+            for (int i = 0; i < controlCount; ++i)
 			{
                 firstMat.SetTexture("_Control" + i, splatMaps[i]);
 			}
@@ -157,7 +157,7 @@ namespace DraroTia.FoliageRendering
 			Graphics.Blit(null, rt0, firstMat); 
 
             int otherCount = count - firstCount;
-            secondCount = splatMaps.Length - secondCount;
+            controlCount = splatMaps.Length - controlCount;
             for (int i = 0; i < otherCount; ++i)
             {
                 var propName = "_Albedo" + i;
@@ -172,7 +172,7 @@ namespace DraroTia.FoliageRendering
                     secondMat.SetTextureScale(propName, numTiles / layer.tileSize);
                 }
             }
-            for (int i = 0; i < secondCount; ++i)
+            for (int i = 0; i < controlCount; ++i)
             {
                 secondMat.SetTexture("_Control" + i, splatMaps[i + 4]);
             }
