@@ -207,10 +207,10 @@ namespace DraroTia.FoliageRendering
 
             MeshData meshData = _meshSources[0];
             Bounds meshBounds = MeshUtil.TransformBounds(meshData.mesh.bounds, meshData.transform);
-            int num = _meshSources.Count;
-            if (num > 1)
+            int count = _meshSources.Count;
+            if (count > 1)
             {
-                for (int index = 1; index < num; ++index)
+                for (int index = 1; index < count; ++index)
                 {
                     meshData = _meshSources[index];
                     meshBounds.Encapsulate(MeshUtil.TransformBounds(meshData.mesh.bounds, meshData.transform));
