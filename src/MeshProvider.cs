@@ -225,7 +225,7 @@ namespace DraroTia.FoliageRendering
             }
             var cache = meshSource.FindOrCacheMesh(i.mesh);
             var paintData = meshSource.GetPaintData(_provider, i.transform);
-            bool usePainting = paintData != null && paintData.detailDensities != null && paintData.detailDensities.IsCreated;
+            bool usePainting = paintData != null && paintData.detailDensities.IsCreated;
 
             NativeArray<Vector3> outVertices = cache.vertices;
             NativeArray<int> outTriangles = cache.triangles;
